@@ -229,7 +229,7 @@ namespace SetupMerge
                 
                 catch (SQLiteException e)
                 {
-                    if (e.ResultCode != SQLiteErrorCode.NotADatabase)
+                    if (e.ResultCode != SQLiteErrorCode.NotADb)
                         throw;
                 }
 
