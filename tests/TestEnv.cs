@@ -16,13 +16,16 @@ namespace Tests
         public const string ServerPassword = "stand-in-password";
         public static readonly string Shared = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/Belbenor";
         public static readonly string DbPath = Shared + "/snmpLocal.db";
-        public static readonly string Bin = Path.GetDirectoryName(typeof(TestEnv).Assembly.Location);
+        public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        /// <summary>SetupMerge's output: its exe and the clean database its build makes (BuildTag: see Directory.Build.props).</summary>
+        public static readonly string SetupMergeDir = Path.GetFullPath(Path.Combine(Bin, "../../../../001_SetupMerge",
+            string.IsNullOrEmpty(Environment.GetEnvironmentVariable("BuildTag")) ? "bin" : "bin." + Environment.GetEnvironmentVariable("BuildTag"), "Debug/net48"));
 
         /// <summary>The clean database that SetupMerge's build makes, copied to the shared folder and given the program's password.</summary>
         public static void FreshDatabase()
         {
             Directory.CreateDirectory(Shared);
-            File.Copy(Path.Combine(Bin, "../../../../001_SetupMerge/bin/Debug/net48/snmpLocal.db"), DbPath, true);
+            File.Copy(Path.Combine(SetupMergeDir, "snmpLocal.db"), DbPath, true);
             using (var c = new SQLiteConnection("Data Source=" + DbPath + ";FailIfMissing=True;"))
             {
                 c.Open();
