@@ -24,7 +24,7 @@ done
 python3 stubs/printers/xerox_soap.py stubs/printers/xerox.conf 127.0.0.3 80 > "$STANDIN_DIR/xerox_soap.log" 2>&1 &
 echo $! >> "$PIDS"
 
-# --- monitoring-server stand-in (owned by helper h3; adjust this line as needed) ---
+# --- monitoring-server stand-in ---
 LOG="$STANDIN_DIR/server.log"
 mono stubs/Server/bin/Debug/net48/ServerStandIn.exe 8089 stubs/Server/serverdata.json "$LOG" > "$STANDIN_DIR/server.out" 2>&1 &
 echo $! >> "$PIDS"
