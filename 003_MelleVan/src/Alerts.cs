@@ -1,8 +1,7 @@
 using MelleVan.Properties;
 using Easy.Logger;
 using Easy.Logger.Interfaces;
-using BRAVILOR_DAL_Model.EF_Models;
-using BravilorAPIShared;
+using static MelleVan.BravilorAPIShared;
 using Lextm.SharpSnmpLib;
 using Lextm.SharpSnmpLib.Messaging;
 using System;

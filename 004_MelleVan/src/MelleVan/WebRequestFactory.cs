@@ -218,7 +218,7 @@ namespace MelleVan
                         {
                             try
                             {
-                                    proxy.Credentials = new NetworkCredential(Crypto.DecryptStringAES(Settings.Proxy2Username, "<proxy-credential-key>"), Settings.Proxy2Password != "" ? Crypto.DecryptStringAES(Settings.Proxy2Password, "<proxy-credential-key>") : "");
+                                    proxy.Credentials = new NetworkCredential(Crypto.DecryptStringAES(Settings.Proxy2Username, "SETTINGS_KEY_PLACEHOLDER"), Settings.Proxy2Password != "" ? Crypto.DecryptStringAES(Settings.Proxy2Password, "SETTINGS_KEY_PLACEHOLDER") : "");
                             }
                             catch (Exception ex)
                             {
@@ -278,7 +278,7 @@ namespace MelleVan
                 {
                     try
                     {
-                        proxy.Credentials = new NetworkCredential(Crypto.DecryptStringAES(Settings.Proxy1Username, "<proxy-credential-key>"), Settings.Proxy1Password != "" ? Crypto.DecryptStringAES(Settings.Proxy1Password, "<proxy-credential-key>") : "");
+                        proxy.Credentials = new NetworkCredential(Crypto.DecryptStringAES(Settings.Proxy1Username, "SETTINGS_KEY_PLACEHOLDER"), Settings.Proxy1Password != "" ? Crypto.DecryptStringAES(Settings.Proxy1Password, "SETTINGS_KEY_PLACEHOLDER") : "");
                     }
                     catch (Exception ex)
                     {

@@ -3,7 +3,7 @@ namespace MelleVan
     using System;
     using System.Collections.Generic;
     
-    public class device
+    public partial class device
     {
         public device()
         {

@@ -1,6 +1,6 @@
 namespace MelleVan
 {
-    public class deviceFrequency
+    public partial class deviceFrequency
     {
         public long devicesId { get; set; }
         public long oidTypesId { get; set; }

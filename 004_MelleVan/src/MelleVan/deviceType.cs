@@ -2,7 +2,7 @@ namespace MelleVan
 {
     using System.Collections.Generic;
     
-    public class deviceType
+    public partial class deviceType
     {
         public deviceType()
         {
