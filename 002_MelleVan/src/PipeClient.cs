@@ -137,10 +137,10 @@ namespace MelleVan
                         }
                     }
                     // uim.Message is a key into UIMessages.UiStrings. The balloon timeout is 60000
-                    // ms.
-                    Program.notifyIcon1.ShowBalloonTip(60000, "SylaRen Windows Kliens", 
+                    // ms. Under Mono a balloon is painted only by the thread that owns the tray icon.
+                    Program.devListForm.BeginInvoke(new Action(() => Program.notifyIcon1.ShowBalloonTip(60000, "SylaRen Windows Kliens", 
                         UIMessages.UiStrings[uim.Message],
-                        ToolTipIcon.Warning);
+                        ToolTipIcon.Warning)));
                 }
             }
             else

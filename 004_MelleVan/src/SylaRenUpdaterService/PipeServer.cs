@@ -65,7 +65,7 @@ namespace SylaRenUpdaterService
         public async Task SendMessage(string Message)
         {
             int i = 0;
-            foreach (var srvp in ServerPipes)
+            foreach (var srvp in ServerPipes.ToArray())
             {
                 try
                 {
@@ -98,7 +98,7 @@ namespace SylaRenUpdaterService
             {
                 int i = 0;
                 Task.Delay(1000).Wait();
-                foreach (var srvp in ServerPipes)
+                foreach (var srvp in ServerPipes.ToArray())
                 {
                     if (srvp.Item2)
                     {
