@@ -63,7 +63,7 @@ namespace IPAddressControlLib
             if (e.KeyChar == '.')
             {
                 e.Handled = true;
-                if (index < 3) fields[index + 1].Focus();
+                if (index < 3 && fields[index].TextLength > 0) fields[index + 1].Focus();
             }
             else if (!char.IsDigit(e.KeyChar) && !char.IsControl(e.KeyChar))
             {
