@@ -1,6 +1,4 @@
-using CyneVan;
 using CyneVan.EF;
-using CyneVan.SNMP;
 using MelleVan.Properties;
 using System;
 using System.Collections.Generic;
@@ -13,7 +11,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks.Dataflow;
 using System.Threading.Tasks;
-using CyneVan.PowerSchedule;
 using Easy.Logger.Interfaces;
 using Easy.Logger;
 
