@@ -31,7 +31,6 @@ using static System.Data.Entity.Migrations.Model.UpdateDatabaseOperation;
 using Lextm.SharpSnmpLib.Pipeline;
 using System.Diagnostics.Eventing.Reader;
 using System.DirectoryServices.ActiveDirectory;
-using MelleVan.Shared;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Dynamic;
 
