@@ -32,11 +32,10 @@ namespace Tests
         static void Click(Control f, string name) => C<Button>(f, name).PerformClick();
         static void Until(Func<bool> done, int seconds = 30) => Assert.True(SpinWait.SpinUntil(done, seconds * 1000));
 
-        /// <summary>False when the updater's SendMessage met its list of pipes changing (a client coming or going).</summary>
         static bool ToUpdater(string message)
         {
-            try { updater.SendMessage(message).Wait(); return true; }
-            catch (AggregateException) { return false; }
+            updater.SendMessage(message).Wait();
+            return true;
         }
 
         /// <summary>
