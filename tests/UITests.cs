@@ -153,18 +153,18 @@ namespace Tests
             Assert.Equal("Legalább az egyik mezőt ki kell tölteni!", Box(() => Click(f, "addIpButton")));
             OnUi(() =>
             {
-                C<IPAddressControlLib.IPAddressControl>(f, "ipRangeStartControl").Text = "10.0.0.5";
+                C<IPAddressControlLib.IPAddressControl>(f, "ipRangeStartControl").Text = "127.0.0.5";
                 Click(f, "addIpButton");
-                C<IPAddressControlLib.IPAddressControl>(f, "ipRangeStartControl").Text = "10.0.1.1";
-                C<IPAddressControlLib.IPAddressControl>(f, "ipRangeEndControl").Text = "10.0.1.9";
+                C<IPAddressControlLib.IPAddressControl>(f, "ipRangeStartControl").Text = "127.0.1.1";
+                C<IPAddressControlLib.IPAddressControl>(f, "ipRangeEndControl").Text = "127.0.1.9";
                 Click(f, "addIpButton");
                 Click(f, "IpRangeOkButton");
             });
             Squirrel.Default.Reload();
-            Assert.Equal("10.0.0.5;10.0.1.1-10.0.1.9;", Squirrel.Default.ipRange);
+            Assert.Equal("127.0.0.5;127.0.1.1-127.0.1.9;", Squirrel.Default.ipRange);
 
             var g = FromMenu<IpRangeForm>(1);
-            Assert.Equal(new[] { "10.0.0.5", "10.0.1.1-10.0.1.9" }, OnUi(() => C<ListView>(g, "IpListView").Items.Cast<ListViewItem>()
+            Assert.Equal(new[] { "127.0.0.5", "127.0.1.1-127.0.1.9" }, OnUi(() => C<ListView>(g, "IpListView").Items.Cast<ListViewItem>()
                 .Select(i => string.Join("-", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))).ToArray()));
             OnUi(() => g.Close());
         }
