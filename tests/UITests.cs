@@ -32,11 +32,7 @@ namespace Tests
         static void Click(Control f, string name) => C<Button>(f, name).PerformClick();
         static void Until(Func<bool> done, int seconds = 30) => Assert.True(SpinWait.SpinUntil(done, seconds * 1000));
 
-        static bool ToUpdater(string message)
-        {
-            updater.SendMessage(message).Wait();
-            return true;
-        }
+        static void ToUpdater(string message) => updater.SendMessage(message).Wait();
 
         /// <summary>
         /// Starts the tray program once and waits until both of its pipe clients are connected: the updater's
@@ -52,7 +48,7 @@ namespace Tests
             ui.Start();
             Until(() => Program.notifyIcon1 != null);
             DevListForm form = Program.devListForm;
-            Until(() => ToUpdater("SecondInteractiveInstanceTryCreateAndShow") && OnUi(() => form.Visible));
+            Until(() => { ToUpdater("SecondInteractiveInstanceTryCreateAndShow"); return OnUi(() => form.Visible); });
             OnUi(() => form.Hide());
             var client = ((Program)typeof(DevListForm).GetField("program", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).mainservicePiperClient;
             bool connected = false;
@@ -115,7 +111,7 @@ namespace Tests
             Assert.True(second.WaitForExit(30000));
             Until(() => OnUi(() => form.Visible));
 
-            Until(() => ToUpdater("ShutdownSylaRen"));
+            ToUpdater("ShutdownSylaRen");
             Assert.True(ui.Join(30000));
         }
 
