@@ -300,13 +300,13 @@ namespace MelleVan
             {
                 if (tmp.Item2 == VersionCode.V1)
                 {
-                    // This runs from up to 500 blocks at once and adds to a plain List without a
-                    // lock.
-                    AgentV1List.Add(tmp.Item1);
+                    lock (AgentV1List)
+                        AgentV1List.Add(tmp.Item1);
                 }
                 else
                 {
-                    AgentV2List.Add(tmp.Item1);
+                    lock (AgentV2List)
+                        AgentV2List.Add(tmp.Item1);
                 }
             }
         }
