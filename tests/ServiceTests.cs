@@ -18,7 +18,6 @@ namespace Tests
     public partial class ServiceTests
     {
         public const string Hp = "00-1A-2B-3C-4D-02", Xerox = "00-1A-2B-3C-4D-03", Lexmark = "00-1A-2B-3C-4D-04", Nas = "00-1A-2B-3C-4D-05", Epson = "00-1A-2B-3C-4D-06";
-        static readonly string ServerLog = (Environment.GetEnvironmentVariable("STANDIN_DIR") ?? "/tmp/sylaren-standins") + "/server.log";
         public static readonly PipeServer Pipe = new PipeServer("SylaRenServicePipeTests");
         readonly int logMark;
 
@@ -30,11 +29,11 @@ namespace Tests
             Squirrel.Default.SnmpTimeout = 2;
             TestEnv.UseServerStandIn();
             Program.PipeServerOfService = Pipe;
-            logMark = File.Exists(ServerLog) ? File.ReadAllLines(ServerLog).Length : 0;
+            logMark = File.Exists(TestEnv.ServerLog) ? File.ReadAllLines(TestEnv.ServerLog).Length : 0;
         }
 
         /// <summary>The bodies the server stand-in received for an action since the test began.</summary>
-        public List<JObject> Sent(string action) => File.ReadAllLines(ServerLog).Skip(logMark).Select(JObject.Parse)
+        public List<JObject> Sent(string action) => File.ReadAllLines(TestEnv.ServerLog).Skip(logMark).Select(JObject.Parse)
             .Where(l => (string)l["action"] == action).Select(l => (JObject)l["body"]).ToList();
 
         public static T Wait<T>(Func<T> probe, int seconds = 30) where T : class

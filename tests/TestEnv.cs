@@ -14,6 +14,8 @@ namespace Tests
     {
         public const string ServerUrl = "http://127.0.0.1:8089/service.json/";
         public const string ServerPassword = "stand-in-password";
+        /// <summary>The server stand-in's request log: one JSON line per request (stubs/start-standins.sh).</summary>
+        public static readonly string ServerLog = (Environment.GetEnvironmentVariable("STANDIN_DIR") ?? "/tmp/sylaren-standins") + "/server.log";
         public static readonly string Shared = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/Belbenor";
         public static readonly string DbPath = Shared + "/snmpLocal.db";
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;

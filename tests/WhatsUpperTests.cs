@@ -19,8 +19,7 @@ namespace Tests
     /// <summary>J8: the server's whatsUp tasks, queued at the server stand-in and run by the service's own WhatsUpper.</summary>
     public class WhatsUpperTests : IDisposable
     {
-        const string Hp = "00-1A-2B-3C-4D-02";   // the HP printer stand-in at 127.0.0.2
-        static readonly string ServerLog = (Environment.GetEnvironmentVariable("STANDIN_DIR") ?? "/tmp/sylaren-standins") + "/server.log";
+        const string Hp = ServiceTests.Hp;
         static readonly HttpClient http = new HttpClient();
         readonly Program program = new Program();
         readonly CancellationTokenSource cts = new CancellationTokenSource();
@@ -52,9 +51,9 @@ namespace Tests
         {
             if (task != null)
                 taskId = (string)Post("admin/task", task)["taskId"];
-            int seen = File.ReadAllLines(ServerLog).Length;
+            int seen = File.ReadAllLines(TestEnv.ServerLog).Length;
             await whatsUpper.PollAsync(cts);
-            return File.ReadAllLines(ServerLog).Skip(seen).Select(JObject.Parse).ToList();
+            return File.ReadAllLines(TestEnv.ServerLog).Skip(seen).Select(JObject.Parse).ToList();
         }
 
         /// <summary>sayRoger or sayNegative: how the poll answered the last task queued.</summary>
