@@ -3,6 +3,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
@@ -80,12 +81,9 @@ namespace Tests
             Assert.Equal("ShutdownSylaRen", message);
         }
 
-        [Theory]
-        [InlineData(false, "99.0.0")]
-        [InlineData(true, "0.9.0")]
-        public async Task UpdateOffOrNotNewerDownloadsNothing(bool update, string version)
+        /// <summary>A second server stand-in whose data file answers updateClient with these values; it logs to its data file + ".log".</summary>
+        Process StartServer(bool update, string version, out string url)
         {
-            // A second server stand-in whose data file answers updateClient with these values.
             var data = JObject.Parse(File.ReadAllText(ServerDir + "/serverdata.json"));
             (data["update"]["update"], data["update"]["version"]) = (update, version);
             string dataFile = tmp + "/serverdata.json";
@@ -95,12 +93,22 @@ namespace Tests
             free.Start();
             int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            using (var server = Process.Start(new ProcessStartInfo("mono", $"{exe} {port} {dataFile} {dataFile}.log") { UseShellExecute = false }))
+            var server = Process.Start(new ProcessStartInfo("mono", $"{exe} {port} {dataFile} {dataFile}.log") { UseShellExecute = false });
+            for (int i = 0; i < 50 && !Listening(port); i++) Thread.Sleep(200);
+            url = $"http://127.0.0.1:{port}/service.json/";
+            return server;
+        }
+
+        [Theory]
+        [InlineData(false, "99.0.0")]
+        [InlineData(true, "0.9.0")]
+        public async Task UpdateOffOrNotNewerDownloadsNothing(bool update, string version)
+        {
+            using (var server = StartServer(update, version, out string url))
             {
                 try
                 {
-                    for (int i = 0; i < 50 && !Listening(port); i++) Thread.Sleep(200);
-                    USettings.Default.wsdl_url = $"http://127.0.0.1:{port}/service.json/";
+                    USettings.Default.wsdl_url = url;
                     var ui = new U.PipeServer(pipe);
                     var received = Connect(pipe, out _);
 
@@ -110,6 +118,42 @@ namespace Tests
                     Assert.False(received.TryTake(out _, 500));
                 }
                 finally { server.Kill(); }
+            }
+        }
+
+        [Fact]
+        public void TheUpdaterLoopGoesOnAfterACheckThrows()
+        {
+            // The version offered is no version, so the check throws; the loop of the updater's OnStart asks again.
+            using (var server = StartServer(true, "new", out string url))
+            {
+                int frequency = Squirrel.Default.whatsUpFrequency;
+                (Squirrel.Default.wsdl_url, Squirrel.Default.whatsUpFrequency) = (url, 1);
+                Squirrel.Default.Save();
+                USettings.Default.Reload();
+                var service = new U.SylaRenUpdateService(null);
+                // There is no service control manager in the test process: SetServiceStatus is missing once the loop runs.
+                void Call(string name, params object[] args)
+                {
+                    try { typeof(U.SylaRenUpdateService).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args); }
+                    catch (TargetInvocationException e) when (e.InnerException is DllNotFoundException) { }
+                }
+                try
+                {
+                    Call("OnStart", (object)new string[0]);
+                    int Checks() => File.Exists(tmp + "/serverdata.json.log") ? File.ReadAllLines(tmp + "/serverdata.json.log").Count(l => l.Contains("\"updateClient\"")) : 0;
+                    for (int i = 0; i < 60 && Checks() < 2; i++) Thread.Sleep(500);
+                    Assert.True(Checks() >= 2);
+                }
+                finally
+                {
+                    Call("OnStop");
+                    server.Kill();
+                    Squirrel.Default.whatsUpFrequency = frequency;
+                    Squirrel.Default.Save();
+                    foreach (string name in new[] { "SylaRenSetupHelperPipeBelbenor", "SylaRenUpdaterPipeBelbenor", "SylaRenUpdaterPipeUIBelbenor" })
+                        File.Delete(Path.GetTempPath() + "CoreFxPipe_" + name);
+                }
             }
         }
 

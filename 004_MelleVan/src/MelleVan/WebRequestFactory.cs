@@ -159,7 +159,7 @@ namespace MelleVan
                         }
                         else
                         {
-                            selproxy = proxies.Where(w => w.StartsWith("http")).FirstOrDefault();
+                            selproxy = proxies.Where(w => w.StartsWith("http=")).FirstOrDefault();
                             selproxy = selproxy.Replace("http=", "");
                         }
 

@@ -104,7 +104,7 @@ namespace SylaRenUpdaterService
                     {
                         try
                         {
-                            srvp.Item1.WriteString("SecondInteractiveInstanceTryCreateAndShow");
+                            srvp.Item1.WriteString("SecondInteractiveInstanceTryCreateAndShow").Wait();
                             logger.Info("Sent SecondInteractiveInstanceTryCreateAndShow request to client. Server id: " +i);
                         }
                         catch (Exception ex)

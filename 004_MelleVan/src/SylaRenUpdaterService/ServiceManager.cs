@@ -18,7 +18,7 @@ namespace SylaRenUpdaterService
 
         public static string StartServiceIfStopped(string serviceName, int timeoutMilliseconds)
         {
-            ServiceController service = new ServiceController(serviceName);
+            using (ServiceController service = new ServiceController(serviceName))
             try
             {
                 if (service.Status != ServiceControllerStatus.Stopped)
@@ -42,7 +42,7 @@ namespace SylaRenUpdaterService
 
         public static string StopServiceIfRunningThenKillIfStillALive(string serviceName,string processname)
         {
-            ServiceController service = new ServiceController(serviceName);
+            using (ServiceController service = new ServiceController(serviceName))
             try
             {
 
@@ -55,6 +55,7 @@ namespace SylaRenUpdaterService
                 { 
                     service.Stop();
                     Task.Delay(30 * 1000).Wait();
+                    service.Refresh();
                     if (service.Status != ServiceControllerStatus.Stopped)
                     {
                         KillProcess(processname);

@@ -91,41 +91,48 @@ namespace SylaRenUpdaterService
                         //         3 - to stop the updates, increase the: whatsUpFrequency
                         await Task.Delay(TimeSpan.FromSeconds(MelleVan.Properties.Squirrel.Default.whatsUpFrequency * 5 * WhatsupDelayMultiplier));
 
-                    // * Read the config file fresh all restart the app :(
-                    MelleVan.Properties.Squirrel.Default.Reset(); // Reset > Default config!
-                    MelleVan.Properties.Squirrel.Default.Reload(); // -> Read Custom config file by user
+                    try
+                    {
+                        // * Read the config file fresh all restart the app :(
+                        MelleVan.Properties.Squirrel.Default.Reset(); // Reset > Default config!
+                        MelleVan.Properties.Squirrel.Default.Reload(); // -> Read Custom config file by user
 
-                    // If offline setting was changed
-                    if (PreviousOfflineMode != MelleVan.Properties.Squirrel.Default.OfflineMode)
-                    {
-                        // set the previous state manually bcs the main class cannot notice this bcs of the LogFactory Singlethon pattern and the config implementation
-                        PreviousOfflineMode = MelleVan.Properties.Squirrel.Default.OfflineMode;
-                        Program.UpdateLogfileSourceBasedOnOfflineMode();
-                    }
-
-                    // (Maybe not cosed by server BUT response ok , but the framework version is wrong high alert )
-                    // ClientUpdate returns null if no server reached or not ok
-                    if (MelleVan.Properties.Squirrel.Default.OfflineMode == true)
-                    {
-                        WhatsupDelayMultiplier = 64;
-                        logger.Warn("Offline mode was turned on. Increased update timer delay to: " + (MelleVan.Properties.Squirrel.Default.whatsUpFrequency * 5 * WhatsupDelayMultiplier) + " sec");
-                    }
-                    else
-                    {
-                        var resultString = await updateChecker.DoCheckAndUpdateAsync(logger, psUI, shPs,this);
-                        if ((resultString!=null && resultString.ToLower().Contains("license")) || (resultString != null && resultString.ToLower().Contains("authentication")))
-                        {// containing license o authentication
-                            BadWhatsupResponseCount++;
-                            logger.Trace("ClientUpdate auth problem. BadWaCnt: " + BadWhatsupResponseCount + " WaDlyMultiplier: " + WhatsupDelayMultiplier);
-                            if (BadWhatsupResponseCount > 5 && WhatsupDelayMultiplier < 64)
-                            {
-                                WhatsupDelayMultiplier *= 2; // Increase delay, decrease the server load. > x2*whatsInteravalSec
-                                logger.Info("Bad authentication. Increasing clientUpdateDelayMultiplier to: " + WhatsupDelayMultiplier);
-                            }
+                        // If offline setting was changed
+                        if (PreviousOfflineMode != MelleVan.Properties.Squirrel.Default.OfflineMode)
+                        {
+                            // set the previous state manually bcs the main class cannot notice this bcs of the LogFactory Singlethon pattern and the config implementation
+                            PreviousOfflineMode = MelleVan.Properties.Squirrel.Default.OfflineMode;
+                            WhatsupDelayMultiplier = 1;
+                            Program.UpdateLogfileSourceBasedOnOfflineMode();
                         }
-                        else if (BadWhatsupResponseCount > 0) { logger.Info("Authentication is good again, restoring updaterFrequency"); BadWhatsupResponseCount = 0; WhatsupDelayMultiplier = 1; }
-                    }
 
+                        // (Maybe not cosed by server BUT response ok , but the framework version is wrong high alert )
+                        // ClientUpdate returns null if no server reached or not ok
+                        if (MelleVan.Properties.Squirrel.Default.OfflineMode == true)
+                        {
+                            WhatsupDelayMultiplier = 64;
+                            logger.Warn("Offline mode was turned on. Increased update timer delay to: " + (MelleVan.Properties.Squirrel.Default.whatsUpFrequency * 5 * WhatsupDelayMultiplier) + " sec");
+                        }
+                        else
+                        {
+                            var resultString = await updateChecker.DoCheckAndUpdateAsync(logger, psUI, shPs,this);
+                            if ((resultString!=null && resultString.ToLower().Contains("license")) || (resultString != null && resultString.ToLower().Contains("authentication")))
+                            {// containing license o authentication
+                                BadWhatsupResponseCount++;
+                                logger.Trace("ClientUpdate auth problem. BadWaCnt: " + BadWhatsupResponseCount + " WaDlyMultiplier: " + WhatsupDelayMultiplier);
+                                if (BadWhatsupResponseCount > 5 && WhatsupDelayMultiplier < 64)
+                                {
+                                    WhatsupDelayMultiplier *= 2; // Increase delay, decrease the server load. > x2*whatsInteravalSec
+                                    logger.Info("Bad authentication. Increasing clientUpdateDelayMultiplier to: " + WhatsupDelayMultiplier);
+                                }
+                            }
+                            else if (BadWhatsupResponseCount > 0) { logger.Info("Authentication is good again, restoring updaterFrequency"); BadWhatsupResponseCount = 0; WhatsupDelayMultiplier = 1; }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.Error("Exception in the update checker loop: " + ex);
+                    }
                 }
             });
 

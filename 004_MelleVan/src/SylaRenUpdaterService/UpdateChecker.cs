@@ -29,21 +29,17 @@ namespace SylaRenUpdaterService
                     logger.Info("Local Version: " + ClientVersionChecker.SylaRenVersion.ToString(3) + " Framework: " + dotnetVersion + " Version offered by the server:" + resp.version + " Update enabled so downloading installer from server: " + resp.downloadUrl);
                     try
                     {   // download can throw exception, no matter whether server responds or not -> separate try-catch for updater of dir programz x86
-                        HttpResponseMessage NewResponse = await WebRequestFactory.GetAsync(resp.downloadUrl);
-                        var content = NewResponse.Content;
-
+                        using (HttpResponseMessage NewResponse = await WebRequestFactory.GetAsync(resp.downloadUrl))
+                        using (var content = NewResponse.Content)
                         using (var file = File.Create(installerPath))
                         {
                             logger.Debug("path: " + file.Name);
-                            Stream contentStream = await content.ReadAsStreamAsync();
-                            await contentStream.CopyToAsync(file);
+                            using (Stream contentStream = await content.ReadAsStreamAsync())
+                                await contentStream.CopyToAsync(file);
                             await file.FlushAsync();
-                            contentStream.Dispose();
                             logger.Info("Installer downloaded.");
                         }
-                        content.Dispose();// Needs for continue the content
-                        NewResponse.Dispose();// causes to write stream to disk
-                                              // If everying is downloaded sucessfully or we have the file already ready
+                        // If everying is downloaded sucessfully or we have the file already ready
                     }
                     catch (Exception e)
                     {
