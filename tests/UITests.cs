@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using BravilorCommonMethods;
+using Clifton.Core.Pipes;
 using MelleVan;
 using MelleVan.Properties;
 using Newtonsoft.Json;
@@ -181,10 +182,13 @@ namespace Tests
                     C<TextBox>(f, "proxyPasswordTextbox").Text = "titok";
                 });
                 // The server stand-in is on loopback, which a proxy never serves, so the test gets through.
-                var link = OnUi(() => C<LinkLabel>(f, "linkLabel1"));
-                Assert.Equal("A hálózati kapcsolat rendben, a szerver elérhető!",
-                    Box(() => typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
-                        .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) }), 150));
+                string TestAnswer(ProxySettingsForm form)
+                {
+                    var link = OnUi(() => C<LinkLabel>(form, "linkLabel1"));
+                    return Box(() => typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) }), 150);
+                }
+                Assert.Equal("A hálózati kapcsolat rendben, a szerver elérhető!", TestAnswer(f));
                 OnUi(() => f.Close());
 
                 Squirrel.Default.Reload();
@@ -195,6 +199,30 @@ namespace Tests
                 Assert.Equal("True|http://127.0.0.1:9|proxyuser|titok", OnUi(() => string.Join("|", C<RadioButton>(g, "customProxyRadio").Checked,
                     C<TextBox>(g, "proxyAddressTextBox").Text, C<TextBox>(g, "proxyUserTextBox").Text, C<TextBox>(g, "proxyPasswordTextbox").Text)));
                 OnUi(() => g.Close());
+
+                // A service that answers the test with an error: its text is the only box shown.
+                var h = FromMenu<ProxySettingsForm>(2);
+                var program = (Program)typeof(ProxySettingsForm).GetField("program", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(h);
+                PipeClient realService = program.mainservicePiperClient;
+                var refusing = new ServerPipe("UITestsRefusingService", p => { var _ = p.StartStringReaderAsync(); });
+                bool connected = false;
+                refusing.Connected += (s, e) => connected = true;
+                refusing.DataReceived += (s, e) => { if (e.String.Contains("{")) refusing.WriteString(JsonConvert.SerializeObject(
+                    new PiperMessage { Task = JsonConvert.DeserializeObject<PiperMessage>(e.String).Task, Result = "error", Data = "Hiba történt!" })); };
+                refusing.BeginWaitForConnection();
+                program.mainservicePiperClient = new PipeClient("UITestsRefusingService");
+                try
+                {
+                    Until(() => connected);
+                    Assert.Equal("Hiba történt!", TestAnswer(h));
+                    Thread.Sleep(1500);
+                    Assert.False(OnUi(() => Application.OpenForms.Cast<Form>().Any(m => m.GetType().Name == "MessageBoxForm" && m.Visible)));
+                }
+                finally
+                {
+                    program.mainservicePiperClient = realService;
+                    OnUi(() => h.Close());
+                }
             }
             finally
             {

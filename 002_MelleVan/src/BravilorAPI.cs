@@ -155,15 +155,14 @@ namespace MelleVan
                     string module;
                     bool hasNumericPart = false;
 
-                    // Splits into at most three parts so only the leading module part is
-                    // translated; "MOD::name.1.2" gives items "MOD::name", "1" and "2", and
-                    // everything after the second dot stays in the third item untouched.
-                    string[] items = str.Split(new char[] { '.' }, 3);
+                    // Splits into at most two parts so only the leading module part is
+                    // translated; "MOD::name.1.2" gives items "MOD::name" and "1.2", and
+                    // everything after the first dot stays in the second item untouched.
+                    string[] items = str.Split(new char[] { '.' }, 2);
 
-                    // With fewer than three parts the whole string is treated as the module name,
-                    // so an input with a single dot such as "MOD::name.0" is passed whole to the
-                    // registry.
-                    if (items.Length == 3)
+                    // With no dot the whole string is the module name, so an input such as
+                    // "MOD::name" is passed whole to the registry.
+                    if (items.Length == 2)
                     {
                         module = items[0];
                         hasNumericPart = true;

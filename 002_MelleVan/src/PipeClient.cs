@@ -3,6 +3,7 @@ using Easy.Logger.Interfaces;
 using Easy.Logger;
 using Newtonsoft.Json;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -43,7 +44,7 @@ namespace MelleVan
         /// Incoming JSON messages keyed by Task. For duplicate keys the first one is kept. Only
         /// SendMessageGetAnswerAsnyc removes entries, so messages nobody waits for stay here.
         /// </summary>
-        private Dictionary<string, PiperMessage> PiperMessagePipe = new Dictionary<string, PiperMessage>();
+        private ConcurrentDictionary<string, PiperMessage> PiperMessagePipe = new ConcurrentDictionary<string, PiperMessage>();
 
         public PipeClient(string pipeName)
         {
@@ -99,7 +100,7 @@ namespace MelleVan
                     new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
                 if (!PiperMessagePipe.ContainsKey(x.Task))
                 {
-                    PiperMessagePipe.Add(x.Task, x);
+                    PiperMessagePipe.TryAdd(x.Task, x);
                 }
 
                 if (x.Task == "LocalDbSaved")
@@ -198,7 +199,7 @@ namespace MelleVan
                     PiperMessage result = null;
                     if (PiperMessagePipe.TryGetValue(pm.Task, out result))
                     {
-                        PiperMessagePipe.Remove(pm.Task);
+                        PiperMessagePipe.TryRemove(pm.Task, out result);
                         return result;
                     }
                     // Reached only if the entry vanished between ContainsKey and TryGetValue.

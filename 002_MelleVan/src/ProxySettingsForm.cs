@@ -205,6 +205,7 @@ namespace MelleVan
                     if (!this.IsDisposed)
                         MessageBox.Show(this, pipemes.Data);
                     logger.Warn("Error while TestProxy UI. Response was: " + pipemes.Result + " Data was: " + pipemes.Data);
+                    return;
                 }
             }
             catch (Exception ex)
@@ -214,7 +215,6 @@ namespace MelleVan
                     MessageBox.Show(this, "Hiba történt a proxy teszt során. Próbálja újra!");
                 return;
             }
-            // The unexpected-answer branch also reaches this point, with srr as constructed above.
             try
             {
                 logger.Info("ProxyTest result: " + srr.result + " badresult: " + srr.badresult + " error: " + srr.error);

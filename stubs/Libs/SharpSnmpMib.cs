@@ -39,14 +39,12 @@ namespace Lextm.SharpSnmpLib.Mib
             _names = names;
         }
 
-        /// <summary>"MODULE::name" or "MODULE::name.1.2" (the numbers are appended) to the numeric OID.</summary>
+        /// <summary>"MODULE::name" to the numeric OID; its caller appends any instance numbers itself.</summary>
         public uint[] Translate(string textual)
         {
-            int dot = textual.IndexOf('.', textual.IndexOf("::", StringComparison.Ordinal) + 2);
-            string name = dot < 0 ? textual : textual.Substring(0, dot);
-            if (!_names.TryGetValue(name, out uint[] oid))
-                throw new ArgumentException("Unknown object name: " + name + " (not in " + _folder + ")");
-            return dot < 0 ? oid : oid.Concat(new ObjectIdentifier("0" + textual.Substring(dot)).ToNumerical().Skip(1)).ToArray();
+            if (!_names.TryGetValue(textual, out uint[] oid))
+                throw new ArgumentException("Unknown object name: " + textual + " (not in " + _folder + ")");
+            return oid;
         }
     }
 }
