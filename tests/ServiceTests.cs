@@ -80,6 +80,15 @@ namespace Tests
         }
 
         [Fact]
+        public void J2_APrinterWhoseCheckTimesOutLeavesNoDeviceTypeBehind()
+        {
+            // 127.0.0.7 answers its printer check after the timeout: its new type must not be saved without it.
+            Assert.Equal("Nem találtunk új eszközt!", Discover("127.0.0.7"));
+            Assert.Equal(0L, TestEnv.Sql("SELECT count(*) FROM devices"));
+            Assert.Equal(0L, TestEnv.Sql("SELECT count(*) FROM deviceTypes"));
+        }
+
+        [Fact]
         public void J2_BroadcastDiscoveryFindsAV1OnlyAgent()
         {
             // Each stand-in agent listens on its own loopback address, which a broadcast does not reach, so the
@@ -137,11 +146,14 @@ namespace Tests
         {
             Discover("127.0.0.3-127.0.0.4");
             SetMonitored(Xerox, Lexmark);
+            // A placeholder counter that the Xerox does not have: it answers NoSuchObject, the walk finds nothing.
+            TestEnv.Sql("INSERT INTO oidDictionaries VALUES (10, 3, 'colorPages', '1.3.6.1.4.1.253.8.53.13.2.1.6.%hrDevicePrinter%.20.99', 1, @p0)", DateTime.Now);
 
             TimeSpan? delay = Scheduler.RunSchedulesAsync(new CancellationTokenSource()).Result;
 
             string Report(string mac, long dictionaryId) => (string)TestEnv.Sql("SELECT r.value FROM reports r JOIN devices d ON d.id = r.devicesId WHERE d.macAddress = @p0 AND r.oidDictionaryId = @p1", mac, dictionaryId);
             Assert.Equal("5120", Report(Xerox, 4));     // %hrDevicePrinter% service index
+            Assert.Equal("NoSuchObject", Report(Xerox, 10));
             Assert.Equal("830", Report(Xerox, 5));      // %xcmHrDeviceScanner%
             Assert.Equal("210", Report(Lexmark, 9));    // %LexmarkScanAll%: the scan counters summed
             Assert.Equal("17500", Report(Lexmark, 8));  // a table oid: walked and summed
@@ -158,6 +170,12 @@ namespace Tests
             TimeSpan? delay = Scheduler.RunSchedulesAsync(new CancellationTokenSource()).Result;
             Assert.InRange(delay.Value.TotalSeconds, 15 * Squirrel.Default.whatsUpFrequency - 2, 15 * Squirrel.Default.whatsUpFrequency);
             Assert.Equal(0L, TestEnv.Sql("SELECT count(*) FROM reports"));
+
+            // A run whose database cannot be read stops: no delay, its token cancelled.
+            File.WriteAllText(TestEnv.DbPath, "not a database");
+            var failed = new CancellationTokenSource();
+            Assert.Null(Scheduler.RunSchedulesAsync(failed).Result);
+            Assert.True(failed.IsCancellationRequested);
         }
 
         [Fact]
@@ -169,7 +187,8 @@ namespace Tests
 
             new Alerts().DoAlertsAsync(CancellationToken.None).Wait();
 
-            var alerts = Wait(() => Sent("alertReport").FirstOrDefault(), 60)["alerts"];
+            // The alerts are sent by the time the run returns.
+            var alerts = Sent("alertReport").Single()["alerts"];
             string Alert(string mac, string code) => (string)alerts.FirstOrDefault(a => (string)a["macAddress"] == mac && (string)a["alertCode"] == code)?["alertDescription"];
             Assert.Equal("Black Cartridge Low", Alert(Hp, "1101"));
             Assert.Equal("Tray 2 Empty", Alert(Hp, "808"));

@@ -201,6 +201,44 @@ namespace Tests
         }
 
         [Fact]
+        public async Task EmptyAnswersAreFailedAnswers()
+        {
+            await Poll();
+            Assert.True(Program.serviceStatus.ServerOk);
+            // A server that answers everything with an empty body, but the second whatsUp with a fullDump task.
+            var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:8091/");
+            listener.Start();
+            var asked = new List<string>();
+            var _ = Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    var ctx = listener.GetContext();
+                    string action = ctx.Request.Url.AbsolutePath.Split('/').Last(), body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
+                    lock (asked) asked.Add(action + " " + body);
+                    byte[] answer = Encoding.UTF8.GetBytes(action == "whatsUp" && asked.Count(a => a.StartsWith("whatsUp")) == 2
+                        ? "{\"result\":\"OK\",\"soapRequest\":\"fullDump\",\"taskId\":\"77\",\"soapResponseDump\":{\"macAddress\":\"\"}}" : "");
+                    ctx.Response.OutputStream.Write(answer, 0, answer.Length);
+                    ctx.Response.Close();
+                }
+            });
+            Squirrel.Default.wsdl_url = "http://127.0.0.1:8091/service.json/";
+            try
+            {
+                await whatsUpper.PollAsync(cts);
+                Assert.False(Program.serviceStatus.ServerOk);
+                await whatsUpper.PollAsync(cts);   // the dump upload is answered with nothing
+                lock (asked) Assert.Contains(asked, a => a.StartsWith("sayNegative") && a.Contains("\"77\""));
+            }
+            finally
+            {
+                listener.Close();
+                Squirrel.Default.wsdl_url = TestEnv.ServerUrl;
+            }
+        }
+
+        [Fact]
         public async Task RefusedPasswordLeavesTheTaskQueued()
         {
             Squirrel.Default.password = "wrong";

@@ -58,10 +58,10 @@ namespace MelleVan
                 await GetAlertsAsync(devsList);
 
                 //Create an ActionBlock to send requests to the server concurrently.
-                var SendAlertsToServerBlock = new ActionBlock<Action>(
-                    (action) =>
+                var SendAlertsToServerBlock = new ActionBlock<Func<Task>>(
+                    async (action) =>
                     {
-                        try { action(); }
+                        try { await action(); }
                         catch (Exception e)
                         {
                             logger.Error($"Exception in Alerts Action block, while sending to server {e.Message} stack: {e.ToString()}");
@@ -93,6 +93,7 @@ namespace MelleVan
                     }
                 }
                 SendAlertsToServerBlock.Complete();
+                await SendAlertsToServerBlock.Completion;
             }
             watch.Stop();
             Process proc = Process.GetCurrentProcess();

@@ -27,6 +27,15 @@ namespace MelleVan
 
         public bool rollBeforeNextAppend { get; set; }
 
+        /// <summary>
+        /// A closed appender leaves the roll event, so replaced appenders are not kept alive.
+        /// </summary>
+        protected override void OnClose()
+        {
+            Program.RollEvent -= this.Roll;
+            base.OnClose();
+        }
+
         protected override void AdjustFileBeforeAppend()
         {
             if (this.rollBeforeNextAppend)

@@ -127,8 +127,6 @@ namespace MelleVan
         /// </summary>
         public static async Task GetDevSerials(List<device> devices, CancellationToken cts)
         {
-            snmpLocalEntities snmpDS = new snmpLocalEntities();
-
             List<device> devicesWithSerial = new List<device>();
             var getSerialsTaskBlock = new TransformBlock<device, device>(async device =>
             {
@@ -168,10 +166,13 @@ namespace MelleVan
             await ResultProcessorTask;
             logger.Trace("GetSerialsTaskBlock Completed for " + devices.Count + " devices. Got serials from " + devicesWithSerial.Count + " devices.");
 
-            int serialsSaved = BravilorAPI.AddOrUpdateEntities<device>(devicesWithSerial, snmpDS.devices, snmpDS);
-            if (serialsSaved > 0)
+            using (snmpLocalEntities snmpDS = new snmpLocalEntities())
             {
-                logger.Info("Serials saved in devices table: " + serialsSaved);
+                int serialsSaved = BravilorAPI.AddOrUpdateEntities<device>(devicesWithSerial, snmpDS.devices, snmpDS);
+                if (serialsSaved > 0)
+                {
+                    logger.Info("Serials saved in devices table: " + serialsSaved);
+                }
             }
         }
 
@@ -227,6 +228,10 @@ namespace MelleVan
             {
                 logger.Warn("Getting serial error: " + ex + ex.Message + " machine: " + item.macAddress);
                 return null;
+            }
+            finally
+            {
+                snmp.Dispose();
             }
         }
 

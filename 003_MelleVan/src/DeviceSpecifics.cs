@@ -36,7 +36,7 @@ namespace MelleVan
             { "772","scanToNetDuplex" },
             { "773","scanToLocalHostDuplex" },
             { "774","scanToUsbDuplex" },
-            { "775","scanToFtpDuple" }
+            { "775","scanToFtpDuplex" }
         };
     }
 }

@@ -313,9 +313,9 @@ namespace MelleVan
 
         public async Task<string> DiscoverAsync()
         {
+            cts.Token.ThrowIfCancellationRequested();
             Program.serviceStatus.DiscoveryRunning = true;
 
-            cts.Token.ThrowIfCancellationRequested();
             if (Properties.Squirrel.Default.discoveryType == 1)
             {
                 try
@@ -783,8 +783,11 @@ namespace MelleVan
                 {
                     logger.Debug("IsPrinter call failed. ParseAgent will skip the device for this time. Reason: " + timeout.Message);
                     logger.Trace("ParseAgent END: " + e.Agent.Address.ToString() + ". TIMEOUT at isPrinter check.");
-                    // A timeout returns before the device is added. A new type made above is still
-                    // tracked and gets saved with the next SaveChanges.
+                    // A timeout returns before the device is added. A new type made above is
+                    // dropped too, so it is not saved without its device and its dictionary is
+                    // still asked for when the printer answers.
+                    if (existingDevType == null)
+                        localDevTypeList.Remove(newdevice.deviceType);
                     return "TIMEOUT";
                 }
                 if (!isPrinterBool)
@@ -878,11 +881,10 @@ namespace MelleVan
                         break;
                     case EntityState.Deleted:
                     case EntityState.Modified:
-                        // Setting Modified before Unchanged makes EF overwrite current values with
-                        // the original ones, so Deleted and Modified entries return to their
-                        // loaded state. Added entries are detached, so they are not inserted by a
-                        // later SaveChanges.
-                        entry.State = EntityState.Modified;
+                        // The original values are copied back before Unchanged, so Deleted and
+                        // Modified entries return to their loaded state. Added entries are
+                        // detached, so they are not inserted by a later SaveChanges.
+                        entry.CurrentValues.SetValues(entry.OriginalValues);
                         entry.State = EntityState.Unchanged;
                         break;
                 }

@@ -207,9 +207,9 @@ namespace MelleVan
                 // Error responses of counters are replaced by the sum of a walk on the oid, when that succeeds.
                 if (reportValue == "NoSuchInstance" || reportValue == "NoSuchObject" || reportValue == "Null")
                 {
-                    // This lookup uses the sent OID, so it finds nothing for a transformed
-                    // placeholder OID and itemOidType is then null.
-                    var itemOidType = oidsFromDictionaryToGet.Where(o => o.oid.Equals(reportItem.Id.ToString())).FirstOrDefault();
+                    // The entry found above, so a transformed placeholder OID finds its dictionary
+                    // entry too.
+                    var itemOidType = singleReport.oidDictionary;
                     if (itemOidType.oidType.name == "counter")
                     {
                         int sum = 0;

@@ -83,17 +83,19 @@ namespace MelleVan
         public static async Task<TimeSpan?> RunSchedulesAsync(CancellationTokenSource cancellationTokenSource)
         {
             var scheduler = new Scheduler(cancellationTokenSource);
-
-            scheduler.ReportCollectionInstance = new ReportCollection(scheduler.Logger);
-
-            // With no oid types loaded there is nothing to schedule, so the run returns null and
-            // no delay is set.
-            if (scheduler.LocalOidTypes.Count() > 0)
-                return await scheduler.RunScheduler(cancellationTokenSource.Token);
-            else
+            using (scheduler.Snmps)
             {
-                Log4NetService.Instance.GetLogger("RunSchedulesAsync").Warn("No localOidTypes, so scheduler won't run!");
-                return null;
+                scheduler.ReportCollectionInstance = new ReportCollection(scheduler.Logger);
+
+                // With no oid types loaded (or none read, when the load failed) there is nothing to
+                // schedule, so the run returns null and no delay is set.
+                if (scheduler.LocalOidTypes?.Count() > 0)
+                    return await scheduler.RunScheduler(cancellationTokenSource.Token);
+                else
+                {
+                    Log4NetService.Instance.GetLogger("RunSchedulesAsync").Warn("No localOidTypes, so scheduler won't run!");
+                    return null;
+                }
             }
         }
 

@@ -70,8 +70,7 @@ namespace MelleVan
             BravilorAPI.WhatsUpResponse resp = await BravilorAPI.whatsUpAsync().ConfigureAwait(false);
             Program.serviceStatus.SetServerAndAuthStatusBasedOnResponse(resp);
             Program.serviceStatus.LastWhatsupTask = resp.soapRequest;
-            // The null test comes after resp has already been dereferenced for the status and
-            // LastWhatsupTask updates. The log line inside also reads resp.result.
+            // resp is never null: a failed or empty answer comes back with badresult set.
             if (resp is null || resp.result != "OK")
             {
                 logger.Warn("WhatsUpAskAsync response: " + resp.result);
@@ -688,8 +687,8 @@ namespace MelleVan
                         + "}";
                 }
                 var apiUrl = Squirrel.Default.wsdl_url;
-                // The dump upload is outside any try, so an exception from this call, or from
-                // result being null, is not caught here.
+                // The upload needs no try: PostBRAVILORGetJson catches its own exceptions and a
+                // failed or empty answer comes back with badresult set, never as null.
                 var result = await BravilorAPIShared.PostBRAVILORGetJson<BravilorAPIShared.GeneralResponse>("fullDump", test2).ConfigureAwait(false);
 
                 if (result.result == "OK")

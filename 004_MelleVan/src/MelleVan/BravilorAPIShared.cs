@@ -54,14 +54,16 @@ namespace MelleVan
         /// <summary>
         /// When the request fails, the answer is a new T whose badresult tells why: NOCRED / NOCRED2
         /// (stored proxy credentials unreadable, proxy mode 1 / 2), BADCRED / BADCRED2 (the proxy
-        /// refused them, 407), CONNEXP (anything else: the server was not reached or answered badly).
+        /// refused them, 407), CONNEXP (anything else: the server was not reached or answered badly,
+        /// an empty answer included).
         /// </summary>
         public static async Task<T> PostBRAVILORGetJson<T>(string action, object body) where T : IEPRCJsonAPIResponse, new()
         {
             try
             {
                 using (HttpResponseMessage response = await WebRequestFactory.PostAsync(Squirrel.Default.wsdl_url + action, body).ConfigureAwait(false))
-                    return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
+                    return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync().ConfigureAwait(false))
+                        ?? throw new Exception("The answer holds no JSON object.");
             }
             catch (Exception ex)
             {

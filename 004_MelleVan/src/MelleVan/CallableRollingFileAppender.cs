@@ -10,7 +10,7 @@ namespace MelleVan
     {
         public CallableRollingFileAppender()
         {
-            // Each instance subscribes to the roll event for its whole lifetime.
+            // Each instance subscribes to the roll event until it is closed.
             SylaRenUpdaterService.PipeServer.RollEvent += Roll;
         }
         public void Roll(object sender, EventArgs e)
@@ -20,6 +20,15 @@ namespace MelleVan
         }
 
         public bool rollBeforeNextAppend { get; set; }
+
+        /// <summary>
+        /// A closed appender (logging reconfigured for offline mode) leaves the roll event.
+        /// </summary>
+        protected override void OnClose()
+        {
+            SylaRenUpdaterService.PipeServer.RollEvent -= Roll;
+            base.OnClose();
+        }
 
         /// <summary>
         /// A requested roll replaces the normal size and date check for that one append.
