@@ -83,6 +83,8 @@ namespace Tests
             }
             Assert.False(File.Exists(SettingsDir + "/user.config"));
             Assert.False(File.Exists(SharedConfig));
+            // The permission stage still runs after the short settings are deleted (here it is Windows-only and reports so).
+            Assert.Contains("Jegyezze fel", output);
         }
 
         [Fact]

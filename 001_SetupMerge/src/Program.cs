@@ -96,8 +96,8 @@ namespace SetupMerge
                     if (File.Exists(newROConfigPath))
                     {
                         // A user.config under 40 bytes is treated as having no usable settings and
-                        // is deleted. The return skips the permission and database steps that
-                        // follow.
+                        // is deleted instead of moved; the permission and database steps that
+                        // follow still run.
                         if (new FileInfo(newROConfigPath).Length < 40)
                         {
                             try
@@ -110,8 +110,8 @@ namespace SetupMerge
                                 Console.WriteLine("Jegyezze fel a fenti hibaüzenetet, majd nyomjon le egy billentyűt a kilépéshez...");
                                 Console.ReadKey();
                             }
-                            return;
                         }
+                        else
                         {
                             try
                             {
