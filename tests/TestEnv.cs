@@ -20,7 +20,7 @@ namespace Tests
         public static readonly string DbPath = Shared + "/snmpLocal.db";
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         /// <summary>SetupMerge's output: its exe and the clean database its build makes (BuildTag: see Directory.Build.props).</summary>
-        public static readonly string SetupMergeDir = Path.GetFullPath(Path.Combine(Bin, "../../../../001_SetupMerge",
+        public static readonly string SetupMergeDir = Path.GetFullPath(Path.Combine(Bin, "../../../../SetupMerge",
             string.IsNullOrEmpty(Environment.GetEnvironmentVariable("BuildTag")) ? "bin" : "bin." + Environment.GetEnvironmentVariable("BuildTag"), "Debug/net48"));
 
         /// <summary>The clean database that SetupMerge's build makes, copied to the shared folder and given the program's password.</summary>

@@ -88,7 +88,7 @@ namespace Tests
             (data["update"]["update"], data["update"]["version"]) = (update, version);
             string dataFile = tmp + "/serverdata.json";
             File.WriteAllText(dataFile, data.ToString());
-            string exe = TestEnv.SetupMergeDir.Replace("001_SetupMerge", "stubs/Server") + "/ServerStandIn.exe";
+            string exe = TestEnv.SetupMergeDir.Replace("/SetupMerge/", "/stubs/Server/") + "/ServerStandIn.exe";
             var free = new TcpListener(System.Net.IPAddress.Loopback, 0);
             free.Start();
             int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;

@@ -1,4 +1,4 @@
-// Stand-in for the stage of SetupMerge (001_SetupMerge/src/Program.cs) that cannot run on Linux: it comes after the
+// Stand-in for the stage of SetupMerge (SetupMerge/src/Program.cs) that cannot run on Linux: it comes after the
 // Windows-only permission step (GetAccessControl), which throws here and skips it. Like SetupMerge, it sets the
 // database password on CommonApplicationData\Belbenor\snmpLocal.db with ChangePassword; a file that already has a
 // password gives NotADb, which SetupMerge lets pass as well.
