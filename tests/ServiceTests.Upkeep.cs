@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The service's pipe to the UI (J9, J11, J12, the UI's requests) and its start-up upkeep (J10).</summary>
+    /// <summary>The service's pipe to the UI (the proxy test, LocalDbSaved, the log roll, the UI's requests) and its start-up upkeep.</summary>
     public partial class ServiceTests
     {
         static readonly Lazy<PipeClient> client = new Lazy<PipeClient>(() =>
@@ -25,7 +25,7 @@ namespace Tests
         static PipeClient Client => client.Value;
 
         [Fact]
-        public void J9_TestProxyOverThePipeSendsASayRoger()
+        public void TestProxyOverThePipeSendsASayRoger()
         {
             var answer = Client.SendMessageGetAnswerAsnyc(new PiperMessage { Task = "TestProxy" }, 30).Result;
 
@@ -38,7 +38,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J10_StartUpUpkeepRestoresUserConfigFromItsBackupAndRemovesDuplicates()
+        public void StartUpUpkeepRestoresUserConfigFromItsBackupAndRemovesDuplicates()
         {
             string userConfig = TestEnv.Shared + "/user.config", good = File.ReadAllText(userConfig);
             new SylaRenService().StartupUpkeep();
@@ -55,28 +55,28 @@ namespace Tests
         }
 
         [Fact]
-        public void J11_LocalDbSavedReachesAPipeClient()
+        public void LocalDbSavedReachesAPipeClient()
         {
             var received = new List<string>();
             EventHandler<string> onSaved = (s, data) => { lock (received) received.Add(data); };
             Program.LocalDbChangedEvent += onSaved;
             _ = Client;
-            Discovery.FireLocalDbSavedEvent(this, "J11");
+            Discovery.FireLocalDbSavedEvent(this, "LocalDbSaved test");
             // Each queued notification waits 5 seconds, those of earlier tests included.
-            Assert.NotNull(Wait(() => { lock (received) return received.Contains("J11") ? "" : null; }, 180));
+            Assert.NotNull(Wait(() => { lock (received) return received.Contains("LocalDbSaved test") ? "" : null; }, 180));
             Program.LocalDbChangedEvent -= onSaved;
         }
 
         [Fact]
-        public void J12_LogRollOverThePipeRollsTheLogFile()
+        public void LogRollOverThePipeRollsTheLogFile()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "sylaren-j12"), file = Path.Combine(dir, "SylaRenService.log");
+            string dir = Path.Combine(Path.GetTempPath(), "sylaren-logroll"), file = Path.Combine(dir, "SylaRenService.log");
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
             var appender = new CallableRollingFileAppender { File = file, Layout = new PatternLayout("%message%newline"), RollingStyle = RollingFileAppender.RollingMode.Size, MaxSizeRollBackups = 5 };
             appender.ActivateOptions();
-            var repository = LogManager.CreateRepository("J12-" + Guid.NewGuid());
+            var repository = LogManager.CreateRepository("LogRoll-" + Guid.NewGuid());
             BasicConfigurator.Configure(repository, appender);
-            var log = LogManager.GetLogger(repository.Name, "J12");
+            var log = LogManager.GetLogger(repository.Name, "LogRoll");
 
             log.Info("before");
             Client.SendMessage("LogRoll").Wait();

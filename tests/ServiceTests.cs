@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The main service's device jobs (J2-J7) through its own classes, against the printer stand-ins
+    /// The main service's device jobs (discovery, add, toggle, delete, reports, alerts) through its own classes, against the printer stand-ins
     /// (127.0.0.2 HP, .3 Xerox, .4 Lexmark, .5 not a printer, .6 SNMP v1 only) and the server stand-in.
     /// </summary>
     public partial class ServiceTests
@@ -59,7 +59,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J2_DiscoveryOfAnIpRangeStoresPrintersAndRegistersThem()
+        public void DiscoveryOfAnIpRangeStoresPrintersAndRegistersThem()
         {
             Assert.Equal("4", Discover("127.0.0.2-127.0.0.6"));
 
@@ -80,7 +80,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J2_APrinterWhoseCheckTimesOutLeavesNoDeviceTypeBehind()
+        public void APrinterWhoseCheckTimesOutLeavesNoDeviceTypeBehind()
         {
             // 127.0.0.7 answers its printer check after the timeout: its new type must not be saved without it.
             Assert.Equal("Nem találtunk új eszközt!", Discover("127.0.0.7"));
@@ -89,7 +89,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J2_BroadcastDiscoveryFindsAV1OnlyAgent()
+        public void BroadcastDiscoveryFindsAV1OnlyAgent()
         {
             // Each stand-in agent listens on its own loopback address, which a broadcast does not reach, so the
             // "broadcast" goes to the v1-only agent's address: the v2 round finds nothing, the v1 round finds it.
@@ -104,7 +104,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J3_AddSingleDeviceByIp()
+        public void AddSingleDeviceByIp()
         {
             Assert.Equal("OK", new Discovery().AddSingleDeviceAsync("127.0.0.4").Result);
             Assert.Equal("127.0.0.4", Dev("ipAddress", Lexmark));
@@ -116,7 +116,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J4_ToggleOffIsAcceptedToggleOnIsRefusedByTheLicenceServer()
+        public void ToggleOffIsAcceptedToggleOnIsRefusedByTheLicenceServer()
         {
             new Discovery().AddSingleDeviceAsync("127.0.0.2").Wait();
             SetMonitored(Hp);
@@ -129,7 +129,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J5_DeleteDeviceHereAndOnTheServer()
+        public void DeleteDeviceHereAndOnTheServer()
         {
             new Discovery().AddSingleDeviceAsync("127.0.0.2").Wait();
             TestEnv.Sql("INSERT INTO reports (devicesId, oidDictionaryId, value, queryTime) SELECT id, 1, '1', datetime('now') FROM devices");
@@ -142,7 +142,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J6_ReportCollectionStoresCountersAndSchedulesTheNextRun()
+        public void ReportCollectionStoresCountersAndSchedulesTheNextRun()
         {
             Discover("127.0.0.3-127.0.0.4");
             SetMonitored(Xerox, Lexmark);
@@ -164,7 +164,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J6_WithoutMonitoredDevicesTheSchedulerWaitsTheFallback()
+        public void WithoutMonitoredDevicesTheSchedulerWaitsTheFallback()
         {
             Discover("127.0.0.4");
             TimeSpan? delay = Scheduler.RunSchedulesAsync(new CancellationTokenSource()).Result;
@@ -179,7 +179,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J7_AlertsAndXeroxFaultsReachTheServerAndAnUnreachableDeviceGivesAnErrorAlert()
+        public void AlertsAndXeroxFaultsReachTheServerAndAnUnreachableDeviceGivesAnErrorAlert()
         {
             Discover("127.0.0.2-127.0.0.3");
             SetMonitored(Hp, Xerox);

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>J1: SetupMerge run as its users run it, in its own process, with the per-user folders in a temporary home.</summary>
+    /// <summary>SetupMerge run as its users run it, in its own process, with the per-user folders in a temporary home.</summary>
     public class SetupMergeTests : IDisposable
     {
         readonly string home = Path.Combine(Path.GetTempPath(), "setupmerge-" + Guid.NewGuid().ToString("N"));

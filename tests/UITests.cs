@@ -1,5 +1,6 @@
 extern alias updater;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -12,17 +13,28 @@ using MelleVan;
 using MelleVan.Properties;
 using Newtonsoft.Json;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 using UpdaterPipeServer = updater::SylaRenUpdaterService.PipeServer;
 
 namespace Tests
 {
     /// <summary>
-    /// J13-J16: the tray program (Program.RunUI on its own thread, as SylaRen.exe runs it) with the
+    /// The tray program (Program.RunUI on its own thread, as SylaRen.exe runs it) with the
     /// updater's and the service's own pipe servers in this process; its windows opened from the tray
     /// menu and driven by their controls. Needs an X display (xvfb-run) and the stand-ins.
+    /// The tray test ends the tray program; a later start in this process still carries the first one's
+    /// handlers of the static pipe events, so the tests run in the order of their names and that one runs last.
     /// </summary>
+    [TestCaseOrderer("Tests.UITests+ByName", "Tests")]
     public class UITests
     {
+        public class ByName : ITestCaseOrderer
+        {
+            public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase =>
+                testCases.OrderBy(t => t.TestMethod.Method.Name);
+        }
+
         static readonly UpdaterPipeServer updater = new UpdaterPipeServer("SylaRenUpdaterPipeUIBelbenor");
         static readonly PipeServer service = new PipeServer("SylaRenServicePipeBelbenor");
         static Thread ui;
@@ -90,7 +102,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J13_Tray_MuteableNotificationOnceIn3Hours_SecondStartShowsWindow_ShutdownEnds()
+        public void Tray_MuteableNotificationOnceIn3Hours_SecondStartShowsWindow_ShutdownEnds()
         {
             TestEnv.FreshDatabase();
             DevListForm form = Tray();
@@ -117,7 +129,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J14_DevList_AddToggleDelete_AnswersShown_ListFollowsLocalDb()
+        public void DevList_AddToggleDelete_AnswersShown_ListFollowsLocalDb()
         {
             TestEnv.FreshDatabase();
             TestEnv.UseServerStandIn();
@@ -142,7 +154,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J15_IpRangeForm_SavesAddressAndRange_NewFormReadsThem_BothEmptyRefused()
+        public void IpRangeForm_SavesAddressAndRange_NewFormReadsThem_BothEmptyRefused()
         {
             Tray();
             var f = FromMenu<IpRangeForm>(1);
@@ -167,7 +179,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J16_ProxyForm_CustomProxySavedEncrypted_NewFormReadsIt_TestAnswerShown()
+        public void ProxyForm_CustomProxySavedEncrypted_NewFormReadsIt_TestAnswerShown()
         {
             TestEnv.UseServerStandIn();
             Tray();

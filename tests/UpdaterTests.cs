@@ -19,7 +19,7 @@ using USettings = updater::MelleVan.Properties.Squirrel;
 
 namespace Tests
 {
-    /// <summary>J17, J19 and the shared client code they rest on (settings file, proxy credentials, failed requests).</summary>
+    /// <summary>The updater's check loop and pipes, and the shared client code they rest on (settings file, proxy credentials, failed requests).</summary>
     public class UpdaterTests : IDisposable
     {
         static readonly string Installer = TestEnv.Shared + "/SylaRenSetup.msi", UserConfig = TestEnv.Shared + "/user.config";

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>J8: the server's whatsUp tasks, queued at the server stand-in and run by the service's own WhatsUpper.</summary>
+    /// <summary>The server's whatsUp tasks, queued at the server stand-in and run by the service's own WhatsUpper.</summary>
     public class WhatsUpperTests : IDisposable
     {
         const string Hp = ServiceTests.Hp;
