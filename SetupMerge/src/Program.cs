@@ -11,21 +11,21 @@ namespace SetupMerge
     {
         static void Main(string[] args)
         {
-            string newROAppConfigPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\snmpLocal.db";
-            string roAppConfigPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Belbenor\\snmpLocal.db";
+            string userDbPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\snmpLocal.db";
+            string sharedDbPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Belbenor\\snmpLocal.db";
 
 
-            if (File.Exists(newROAppConfigPath))
+            if (File.Exists(userDbPath))
             {
                 // A zero-length per-user database is treated as broken and discarded. The shared
                 // path then gets a fresh copy, unless a file is already there, in which case
                 // File.Copy fails and the error is reported.
-                if (new FileInfo(newROAppConfigPath).Length < 1)
+                if (new FileInfo(userDbPath).Length < 1)
                 {
                     try
                     {
-                        File.Delete(newROAppConfigPath);
-                        CopyNewDb(roAppConfigPath);
+                        File.Delete(userDbPath);
+                        CopyNewDb(sharedDbPath);
                     }
                     catch (Exception exp)
                     {
@@ -41,11 +41,11 @@ namespace SetupMerge
                         // File.Move does not overwrite an existing target, so the shared copy is
                         // deleted first. The non-empty per-user database replaces it and is
                         // removed from its old location.
-                        if (File.Exists(roAppConfigPath))
+                        if (File.Exists(sharedDbPath))
                         {
-                            File.Delete(roAppConfigPath);
+                            File.Delete(sharedDbPath);
                         }
-                        File.Move(newROAppConfigPath, roAppConfigPath);
+                        File.Move(userDbPath, sharedDbPath);
                     }
                     catch (Exception exp)
                     {
@@ -55,17 +55,17 @@ namespace SetupMerge
                     }
                 }                
             }
-            else if (File.Exists(roAppConfigPath) && new FileInfo(roAppConfigPath).Length < 1)
+            else if (File.Exists(sharedDbPath) && new FileInfo(sharedDbPath).Length < 1)
             {
-                File.Delete(roAppConfigPath);
-                CopyNewDb(roAppConfigPath);
-            } else if (!File.Exists(roAppConfigPath))
+                File.Delete(sharedDbPath);
+                CopyNewDb(sharedDbPath);
+            } else if (!File.Exists(sharedDbPath))
             {
-                CopyNewDb(roAppConfigPath);
+                CopyNewDb(sharedDbPath);
             }
 
-            string newROConfigPath;
-            string roConfigPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Belbenor\\user.config";
+            string userConfigPath;
+            string sharedConfigPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Belbenor\\user.config";
             string[] confDir = new string[] {};
             if (Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Valrelin"))
             {
@@ -85,24 +85,23 @@ namespace SetupMerge
             // settings migration is skipped.
             if (confDir.Length > 0)
             {
-                string userDir = confDir[0];
                 // Only the first subfolder found under the settings root is examined. Its
                 // subfolders are sorted by creation time, and the newest one is taken as the
                 // current settings version.
                 var res = (new DirectoryInfo(confDir[0]).GetDirectories()).OrderBy(d => d.CreationTime);
                 if (res.Count() > 0)
                 {
-                    newROConfigPath = confDir[0] + @"\" + res.Last().Name + @"\user.config";
-                    if (File.Exists(newROConfigPath))
+                    userConfigPath = confDir[0] + @"\" + res.Last().Name + @"\user.config";
+                    if (File.Exists(userConfigPath))
                     {
                         // A user.config under 40 bytes is treated as having no usable settings and
                         // is deleted instead of moved; the permission and database steps that
                         // follow still run.
-                        if (new FileInfo(newROConfigPath).Length < 40)
+                        if (new FileInfo(userConfigPath).Length < 40)
                         {
                             try
                             {
-                                File.Delete(newROConfigPath);
+                                File.Delete(userConfigPath);
                             }
                             catch (Exception exp)
                             {
@@ -115,11 +114,11 @@ namespace SetupMerge
                         {
                             try
                             {
-                                if (File.Exists(roConfigPath))
+                                if (File.Exists(sharedConfigPath))
                                 {
-                                    File.Delete(roConfigPath);
+                                    File.Delete(sharedConfigPath);
                                 }
-                                File.Move(newROConfigPath, roConfigPath);
+                                File.Move(userConfigPath, sharedConfigPath);
                             }
                             catch (Exception exp)
                             {
@@ -141,8 +140,8 @@ namespace SetupMerge
                 // through the outer handler.
                 DirectoryInfo dir = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Belbenor"));
                 System.Security.AccessControl.DirectorySecurity dirAccessControl = dir.GetAccessControl();
-                FileInfo newROFile = new FileInfo(roAppConfigPath);
-                System.Security.AccessControl.FileSecurity fileAccessControl = newROFile.GetAccessControl();
+                FileInfo dbFile = new FileInfo(sharedDbPath);
+                System.Security.AccessControl.FileSecurity fileAccessControl = dbFile.GetAccessControl();
 
                 System.Security.Principal.WindowsIdentity identity = System.Security.Principal.WindowsIdentity.GetCurrent();
                 Console.WriteLine(identity.User.AccountDomainSid);
@@ -150,19 +149,19 @@ namespace SetupMerge
                 // Modify to BUILTIN\Users on files and subfolders created later in the folder, not
                 // on the folder itself. Files that already exist are covered by the separate
                 // per-file rules below.
-                System.Security.AccessControl.FileSystemAccessRule newROFilefileSystemAccessRule = new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, identity.User.AccountDomainSid), System.Security.AccessControl.FileSystemRights.Modify, System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit, System.Security.AccessControl.PropagationFlags.InheritOnly, System.Security.AccessControl.AccessControlType.Allow);
+                System.Security.AccessControl.FileSystemAccessRule inheritedAccessRule = new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, identity.User.AccountDomainSid), System.Security.AccessControl.FileSystemRights.Modify, System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit, System.Security.AccessControl.PropagationFlags.InheritOnly, System.Security.AccessControl.AccessControlType.Allow);
                 System.Security.AccessControl.FileSystemAccessRule fileSystemAccessRule = new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, identity.User.AccountDomainSid), System.Security.AccessControl.FileSystemRights.Modify, System.Security.AccessControl.AccessControlType.Allow);
 
-                dirAccessControl.ModifyAccessRule(System.Security.AccessControl.AccessControlModification.Add, newROFilefileSystemAccessRule, out isModified);
+                dirAccessControl.ModifyAccessRule(System.Security.AccessControl.AccessControlModification.Add, inheritedAccessRule, out isModified);
                 dir.SetAccessControl(dirAccessControl);
                 fileAccessControl.ModifyAccessRule(System.Security.AccessControl.AccessControlModification.Add, fileSystemAccessRule, out isModified);
-                newROFile.SetAccessControl(fileAccessControl);
+                dbFile.SetAccessControl(fileAccessControl);
 
                 // user.config is only present if a previous step moved it here. A missing file is
                 // skipped without error.
-                if (File.Exists(roConfigPath))
+                if (File.Exists(sharedConfigPath))
                 {
-                    FileInfo user = new FileInfo(roConfigPath);
+                    FileInfo user = new FileInfo(sharedConfigPath);
                     System.Security.AccessControl.FileSecurity userAccessControl = user.GetAccessControl();
                     userAccessControl.ModifyAccessRule(System.Security.AccessControl.AccessControlModification.Add, fileSystemAccessRule, out isModified);
                     user.SetAccessControl(userAccessControl);
@@ -171,13 +170,13 @@ namespace SetupMerge
                 {
                     // FailIfMissing stops SQLite from silently creating an empty database when the
                     // copy step has failed.
-                    using (SQLiteConnection dbConnection = new SQLiteConnection("Data Source = " + roAppConfigPath + "; Version = 3; FailIfMissing=True;"))
+                    using (SQLiteConnection dbConnection = new SQLiteConnection("Data Source = " + sharedDbPath + "; Version = 3; FailIfMissing=True;"))
                     {
                         
                         string currVer = null;
                         dbConnection.Open();
-                        using (SQLiteCommand fmd = new SQLiteCommand("SELECT * FROM settings WHERE field = 'version'", dbConnection))
-                        using (SQLiteDataReader r = fmd.ExecuteReader())
+                        using (SQLiteCommand cmd = new SQLiteCommand("SELECT * FROM settings WHERE field = 'version'", dbConnection))
+                        using (SQLiteDataReader r = cmd.ExecuteReader())
                         {
                             // If several version rows exist, the last one read wins.
                             while (r.Read())
@@ -211,18 +210,18 @@ namespace SetupMerge
                         
                     }
 
-                    // Any failure in this block other than NotADatabase is rethrown to the outer
+                    // Any failure in this block other than NotADb is rethrown to the outer
                     // handler. A file that is already password-protected cannot be read without
-                    // the key and reports NotADatabase, so a second run skips the upgrade and
+                    // the key and reports NotADb, so a second run skips the upgrade and
                     // re-keying here.
                     string dbPassword = "<database-password>";
 
-                    using (SQLiteConnection dbConnection = new SQLiteConnection("Data Source = " + roAppConfigPath + "; Version = 3; FailIfMissing=True;"))
+                    using (SQLiteConnection dbConnection = new SQLiteConnection("Data Source = " + sharedDbPath + "; Version = 3; FailIfMissing=True;"))
                     {
                         dbConnection.Open();
                         // Sets the password with no key in the connection string, so this only
                         // works while the file is still unencrypted. Afterwards, opening without
-                        // the password fails with NotADatabase.
+                        // the password fails with NotADb.
                         dbConnection.ChangePassword(dbPassword);
                     }
                 }
