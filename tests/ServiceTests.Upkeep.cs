@@ -27,7 +27,7 @@ namespace Tests
         [Fact]
         public void TestProxyOverThePipeSendsASayRoger()
         {
-            var answer = Client.SendMessageGetAnswerAsnyc(new PiperMessage { Task = "TestProxy" }, 30).Result;
+            var answer = Client.SendMessageGetAnswerAsync(new PiperMessage { Task = "TestProxy" }, 30).Result;
 
             Assert.StartsWith("TestProxy", answer.Task);
             Assert.Equal("OK", answer.Result);
@@ -98,15 +98,15 @@ namespace Tests
             PiperMessage returned = null;
             EventHandler<DiscoveryReturnedEventArgs> onReturned = (s, e) => returned = e.ResultPipeMessage;
             PipeClient.DiscoveryReturned += onReturned;
-            Assert.Equal("A felderítés elindult.", Client.SendMessageGetAnswerAsnyc(new PiperMessage { Task = "Discover" }, 10).Result.Data);
+            Assert.Equal("A felderítés elindult.", Client.SendMessageGetAnswerAsync(new PiperMessage { Task = "Discover" }, 10).Result.Data);
             Assert.Equal("1", Wait(() => returned, 60)?.Data);
             PipeClient.DiscoveryReturned -= onReturned;
 
-            var added = Client.SendMessageGetAnswerAsnyc(new PiperMessage { Task = "AddSingleDevice", Data = "127.0.0.2" }, 30).Result;
+            var added = Client.SendMessageGetAnswerAsync(new PiperMessage { Task = "AddSingleDevice", Data = "127.0.0.2" }, 30).Result;
             Assert.StartsWith("AddSingleDevice", added.Task);
             Assert.Equal("OK", added.Data);
-            Assert.Equal("OK", Client.SendMessageGetAnswerAsnyc(new PiperMessage { Task = "ToggleDevice", Data = Lexmark }, 30).Result.Result);
-            Assert.Equal("OK", Client.SendMessageGetAnswerAsnyc(new PiperMessage { Task = "DeleteDevice", Data = Hp }, 30).Result.Data);
+            Assert.Equal("OK", Client.SendMessageGetAnswerAsync(new PiperMessage { Task = "ToggleDevice", Data = Lexmark }, 30).Result.Result);
+            Assert.Equal("OK", Client.SendMessageGetAnswerAsync(new PiperMessage { Task = "DeleteDevice", Data = Hp }, 30).Result.Data);
             Assert.Null(Dev("id", Hp));
         }
     }

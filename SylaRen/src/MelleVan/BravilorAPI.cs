@@ -25,7 +25,7 @@ namespace MelleVan
         /// </summary>
         static BravilorAPI()
         {
-            BravilorAPI.authObj = BravilorAPIShared.AuthObj;
+            authObj = BravilorAPIShared.AuthObj;
         }
 
         /// <summary>
@@ -50,17 +50,14 @@ namespace MelleVan
             return pingable;
         }
 
-        public static async Task<BravilorAPI.GetDevicesResponse> getDevicesAsync(List<BravilorAPI.Device> devList)
+        public static async Task<GetDevicesResponse> getDevicesAsync(List<Device> devList)
         {
             dynamic data = new ExpandoObject();
             data.password = authObj;
             data.devices = devList;
             // Every request carries authObj under the password key; the server action name is the
             // first argument.
-            var getDevicesTask = BravilorAPIShared.PostBRAVILORGetJson<GetDevicesResponse>("getDevices", data);
-            await getDevicesTask.ConfigureAwait(false);
-            // The task has already completed at this point, so reading Result does not block.
-            return (BravilorAPI.GetDevicesResponse)getDevicesTask.Result;
+            return await BravilorAPIShared.PostBRAVILORGetJson<GetDevicesResponse>("getDevices", data).ConfigureAwait(false);
         }
 
         public static async Task<BravilorAPIShared.GeneralResponse> controllerDataAsync()
@@ -75,9 +72,7 @@ namespace MelleVan
             dynamic obj = new ExpandoObject();
             obj.password = authObj;
             obj.controllerData = data;
-            var Result = BravilorAPIShared.PostBRAVILORGetJson<BravilorAPIShared.GeneralResponse>("controllerData", obj);
-            await Result.ConfigureAwait(false);
-            return (BravilorAPIShared.GeneralResponse) Result.Result;
+            return await BravilorAPIShared.PostBRAVILORGetJson<BravilorAPIShared.GeneralResponse>("controllerData", obj).ConfigureAwait(false);
         }
 
         public static async Task<BravilorAPIShared.GeneralResponse> toggleDeviceAsync(string mac, bool monitored)
@@ -86,9 +81,7 @@ namespace MelleVan
             data.password = authObj;
             data.monitored = monitored;
             data.macAddress = mac;
-            var Result = BravilorAPIShared.PostBRAVILORGetJson<BravilorAPIShared.GeneralResponse>("deviceToggle", data);
-            await Result.ConfigureAwait(false);
-            return (BravilorAPIShared.GeneralResponse)Result.Result;
+            return await BravilorAPIShared.PostBRAVILORGetJson<BravilorAPIShared.GeneralResponse>("deviceToggle", data).ConfigureAwait(false);
         }
 
         public static async Task<BravilorAPIShared.GeneralResponse> deleteDeviceAsync(string mac)
@@ -96,18 +89,14 @@ namespace MelleVan
             dynamic data = new ExpandoObject();
             data.password = authObj;
             data.macAddress = mac;
-            var Result = BravilorAPIShared.PostBRAVILORGetJson<BravilorAPIShared.GeneralResponse>("deviceDelete", data);
-            await Result.ConfigureAwait(false);
-            return (BravilorAPIShared.GeneralResponse)Result.Result;
+            return await BravilorAPIShared.PostBRAVILORGetJson<BravilorAPIShared.GeneralResponse>("deviceDelete", data).ConfigureAwait(false);
         }
 
-        public static async Task<BravilorAPI.WhatsUpResponse> whatsUpAsync()
+        public static async Task<WhatsUpResponse> whatsUpAsync()
         {
             dynamic data = new ExpandoObject();
             data.password = authObj;
-            var Result = BravilorAPIShared.PostBRAVILORGetJson<WhatsUpResponse>("whatsUp", data);
-            await Result.ConfigureAwait(false);
-            return (BravilorAPI.WhatsUpResponse) Result.Result;
+            return await BravilorAPIShared.PostBRAVILORGetJson<WhatsUpResponse>("whatsUp", data).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -141,7 +130,7 @@ namespace MelleVan
                     // would throw InvalidCastException on the unbox. Items whose id is already
                     // present in localTable are skipped, so duplicates within list are also added
                     // only once.
-                    if (!localTable.Any<TObject>((Func<TObject, bool>)(d => (long)d.GetType().GetProperty("id").GetValue((object)d, (object[])null) == (long)value)))
+                    if (!localTable.Any(d => (long)d.GetType().GetProperty("id").GetValue(d, null) == (long)value))
                         localTable.Add(temp);
                 }
         }
@@ -184,7 +173,7 @@ namespace MelleVan
                     {
                         ret = new ObjectIdentifier(res);
                     }
-                    return (ret).ToString();
+                    return ret.ToString();
                 }
                 else
                 {
@@ -333,9 +322,9 @@ namespace MelleVan
 
             public List<oidDictionary> dictionary { get; set; }
 
-            public List<BravilorAPI.ConnectionList> connections { get; set; }
+            public List<ConnectionList> connections { get; set; }
 
-            public List<BravilorAPI.MacFrequency> frequencies { get; set; }
+            public List<MacFrequency> frequencies { get; set; }
 
             public List<oidType> types { get; set; }
 
@@ -358,19 +347,19 @@ namespace MelleVan
 
             public string soapRequest { get; set; }
 
-            public BravilorAPI.SoapResponseDict soapResponseDict { get; set; }
+            public SoapResponseDict soapResponseDict { get; set; }
 
-            public BravilorAPI.SoapResponseFreq soapResponseFreq { get; set; }
+            public SoapResponseFreq soapResponseFreq { get; set; }
 
-            public BravilorAPI.SoapResponseSet soapResponseSet { get; set; }
+            public SoapResponseSet soapResponseSet { get; set; }
 
-            public BravilorAPI.SoapResponseVer soapResponseVer { get; set; }
+            public SoapResponseVer soapResponseVer { get; set; }
 
-            public BravilorAPI.SoapResponseDump soapResponseDump { get; set; }
+            public SoapResponseDump soapResponseDump { get; set; }
 
-            public BravilorAPI.SoapResponseDeleteDevice soapResponseDeleteDevice { get; set; }
+            public SoapResponseDeleteDevice soapResponseDeleteDevice { get; set; }
 
-            public BravilorAPI.SoapResponseDeviceReport soapResponseDeviceReport { get; set; }
+            public SoapResponseDeviceReport soapResponseDeviceReport { get; set; }
 
             public List<string> soapResponseOth { get; set; }
 
@@ -387,7 +376,7 @@ namespace MelleVan
 
             public List<oidDictionary> dictionary { get; set; }
 
-            public List<BravilorAPI.Connection> connections { get; set; }
+            public List<Connection> connections { get; set; }
 
             public List<oidType> types { get; set; }
 
@@ -396,7 +385,7 @@ namespace MelleVan
 
         public class SoapResponseFreq
         {
-            public List<BravilorAPI.MacFrequency> frequencies { get; set; }
+            public List<MacFrequency> frequencies { get; set; }
 
             public List<oidType> oidTypes { get; set; }
 
@@ -418,7 +407,7 @@ namespace MelleVan
 
         public class SoapResponseVer
         {
-            public List<BravilorAPI.DeviceType> deviceTypes { get; set; }
+            public List<DeviceType> deviceTypes { get; set; }
 
             public string result { get; set; }
         }

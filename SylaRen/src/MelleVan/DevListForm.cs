@@ -92,7 +92,7 @@ namespace MelleVan
 
         private async Task<PiperMessage> AskService(string task, string data, int timeOutSeconds)
         {
-            PiperMessage pipemes = await Task.Run(async () => await program.mainservicePiperClient.SendMessageGetAnswerAsnyc(new PiperMessage { Task = task, Data = data }, timeOutSeconds));
+            PiperMessage pipemes = await Task.Run(async () => await program.mainservicePiperClient.SendMessageGetAnswerAsync(new PiperMessage { Task = task, Data = data }, timeOutSeconds));
             logger.Info(task + " answer was: " + pipemes.Result + " Data: " + pipemes.Data);
             return pipemes;
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using System.Linq;
 using MelleVan.Properties;
 
 namespace MelleVan
@@ -14,14 +13,14 @@ namespace MelleVan
 
             if (Squirrel.Default.ipRange != "")
             {
-                var iprs = Squirrel.Default.ipRange.Split(';').ToArray();
+                var iprs = Squirrel.Default.ipRange.Split(';');
                 string[] rangestrings = { };
 
                 foreach (var ir in iprs)
                 {
                     if (ir.Contains("-"))
                     {
-                        rangestrings = ir.Split('-').ToArray();
+                        rangestrings = ir.Split('-');
                     }
                     else if (ir == "")
                     {

@@ -42,7 +42,7 @@ namespace MelleVan
         public static event EventHandler<DiscoveryReturnedEventArgs> DiscoveryReturned;
         /// <summary>
         /// Incoming JSON messages keyed by Task. For duplicate keys the first one is kept. Only
-        /// SendMessageGetAnswerAsnyc removes entries, so messages nobody waits for stay here.
+        /// SendMessageGetAnswerAsync removes entries, so messages nobody waits for stay here.
         /// </summary>
         private ConcurrentDictionary<string, PiperMessage> PiperMessagePipe = new ConcurrentDictionary<string, PiperMessage>();
 
@@ -96,26 +96,26 @@ namespace MelleVan
             // against plain command strings.
             if (e.String.Contains("{"))
             {
-                var x = JsonConvert.DeserializeObject<PiperMessage>(e.String,
+                var message = JsonConvert.DeserializeObject<PiperMessage>(e.String,
                     new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-                if (!PiperMessagePipe.ContainsKey(x.Task))
+                if (!PiperMessagePipe.ContainsKey(message.Task))
                 {
-                    PiperMessagePipe.TryAdd(x.Task, x);
+                    PiperMessagePipe.TryAdd(message.Task, message);
                 }
 
-                if (x.Task == "LocalDbSaved")
+                if (message.Task == "LocalDbSaved")
                 {
-                    Program.CallLocalDbChangedEvent(this, x.Data);
+                    Program.CallLocalDbChangedEvent(this, message.Data);
                     
                 }
-                if (x.Task == "DiscoveryReturned")
+                if (message.Task == "DiscoveryReturned")
                 {
-                    DiscoveryReturned?.Invoke(null, new DiscoveryReturnedEventArgs() { ResultPipeMessage = x });
+                    DiscoveryReturned?.Invoke(null, new DiscoveryReturnedEventArgs() { ResultPipeMessage = message });
                 }
 
-                if(x.Task == "NotificationMessage")
+                if(message.Task == "NotificationMessage")
                 {
-                    var uim = JsonConvert.DeserializeObject<UIMessage>(x.Data);
+                    var uim = JsonConvert.DeserializeObject<UIMessage>(message.Data);
                     // A muteable notification with the same message key is shown at most once
                     // every 3 hours. If it was shown at 10:00, repeats before 13:00 are dropped.
                     // The first one at or after 13:00 shows and restarts the window.
@@ -169,7 +169,7 @@ namespace MelleVan
             await clientPipe.WriteString(Message).ConfigureAwait(false);
         }
 
-        public async Task<PiperMessage> SendMessageGetAnswerAsnyc(PiperMessage pm, int TimeOutSeconds)
+        public async Task<PiperMessage> SendMessageGetAnswerAsync(PiperMessage pm, int TimeOutSeconds)
         {
             // A random suffix from 0 to 999999 makes the Task unique, e.g. "Discover" becomes
             // "Discover123456". The reply is looked up under this suffixed name.

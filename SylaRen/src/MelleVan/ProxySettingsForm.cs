@@ -72,7 +72,7 @@ namespace MelleVan
                 {
                     try
                     {
-                        PiperMessage pipemes = await Task.Run(async () => await program.mainservicePiperClient.SendMessageGetAnswerAsnyc(new PiperMessage { Task = "TestProxy" }, 120));
+                        await Task.Run(async () => await program.mainservicePiperClient.SendMessageGetAnswerAsync(new PiperMessage { Task = "TestProxy" }, 120));
                     }
                     catch (Exception ex)
                     {
@@ -181,7 +181,7 @@ namespace MelleVan
             BravilorAPIShared.SayRogerResponse srr = new BravilorAPIShared.SayRogerResponse();
             try
             {
-                PiperMessage pipemes = await Task.Run(async () => await program.mainservicePiperClient.SendMessageGetAnswerAsnyc(new PiperMessage { Task = "TestProxy" }, 120));
+                PiperMessage pipemes = await Task.Run(async () => await program.mainservicePiperClient.SendMessageGetAnswerAsync(new PiperMessage { Task = "TestProxy" }, 120));
                 if (pipemes.Result == "exception")
                 {
                     // The user may close the form while the test runs for up to the 120 passed to
@@ -194,11 +194,10 @@ namespace MelleVan
                 else if (pipemes.Task.Contains("TestProxy") && pipemes.Result == "OK")
                 {
                     logger.Info("TestProxy answer was: " + pipemes.Data);
-                    var response = Newtonsoft.Json.JsonConvert.DeserializeObject<BravilorAPIShared.SayRogerResponse>(pipemes.Data, new Newtonsoft.Json.JsonSerializerSettings
+                    srr = Newtonsoft.Json.JsonConvert.DeserializeObject<BravilorAPIShared.SayRogerResponse>(pipemes.Data, new Newtonsoft.Json.JsonSerializerSettings
                     {
                         NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore
                     });
-                    srr = response;
                 }
                 else
                 {
