@@ -8,7 +8,7 @@ namespace MelleVan
 {
     /// <summary>
     /// One alert record filled column by column from SNMP alert table entries. Each column is
-    /// selected by its entry number through oidToProperytMap.
+    /// selected by its entry number through oidToPropertyMap.
     /// </summary>
     public class Alert
     {
@@ -25,7 +25,7 @@ namespace MelleVan
         /// Keys are alert entry column numbers mapped to property names. A number not in the map
         /// throws KeyNotFoundException, which reaches the caller. Column 9 never gets here.
         /// </summary>
-        private Dictionary<uint, string> oidToProperytMap = new Dictionary<uint, string> {
+        private Dictionary<uint, string> oidToPropertyMap = new Dictionary<uint, string> {
             { 2, "severityLevel" },
             { 3, "trainingLevel" },
             { 4, "alertGroup" },
@@ -59,7 +59,7 @@ namespace MelleVan
             {
                 try
                 {
-                    PropertyInfo propToSet = this.GetType().GetProperty(oidToProperytMap[alertEntryCode]);
+                    PropertyInfo propToSet = this.GetType().GetProperty(oidToPropertyMap[alertEntryCode]);
                     Integer32 valueToSet = (Integer32)data;
                     // alertCode is a string property, so its integer is stored as text. Other
                     // Integer32 columns must map to int properties or SetValue throws.
@@ -81,7 +81,7 @@ namespace MelleVan
             {
                 try
                 {
-                    PropertyInfo propToSet = this.GetType().GetProperty(oidToProperytMap[alertEntryCode]);
+                    PropertyInfo propToSet = this.GetType().GetProperty(oidToPropertyMap[alertEntryCode]);
                     OctetString valueToSet = (OctetString)data;
                     // Decoded as UTF-8, so the target property must be a string.
                     propToSet.SetValue(this, valueToSet.ToString(Encoding.UTF8));
@@ -97,7 +97,7 @@ namespace MelleVan
                 {
                     // Any other SNMP type is stored as its ToString text and needs a string
                     // property.
-                    this.GetType().GetProperty(oidToProperytMap[alertEntryCode]).SetValue(this, data.ToString());
+                    this.GetType().GetProperty(oidToPropertyMap[alertEntryCode]).SetValue(this, data.ToString());
                 }
                 catch (Exception ex)
                 {

@@ -49,7 +49,7 @@ namespace MelleVan
                 ctx.deviceTypes.Load();
 
                 //Get our current devices
-                long monitoredStatus = 1L;
+                long monitoredStatus = (long)DeviceStatus.Monitored;
                 // Status is a bit field. Only devices with bit 1 set and a non-empty IP address
                 // are polled.
                 List<device> devsList = await ctx.devices.Where(d => (d.status & monitoredStatus) == monitoredStatus && d.ipAddress != "")
@@ -113,10 +113,10 @@ namespace MelleVan
                 // Matching is a case-insensitive substring test of the device type name against
                 // the ';'-separated configured types. The SOAP collection also has to be enabled
                 // for this to be true.
-                bool VersalinkInSubnet = Squirrel.Default.EnableXeroxSoapAlertCollection &&
+                bool doXeroxSoapAlertCollection = Squirrel.Default.EnableXeroxSoapAlertCollection &&
                                 (Squirrel.Default.XeroxSoapAlertDeviceTypes.Split(';').Any(a => device.deviceType.name.ToLower().Contains(a.ToLower())));
 
-                var (errCode, devAlertResp, VersaLinkErrors) = await GetAlertsFromDeviceAsync(device, VersalinkInSubnet);
+                var (errCode, devAlertResp, VersaLinkErrors) = await GetAlertsFromDeviceAsync(device, doXeroxSoapAlertCollection);
                 try
                 {
                     if (devAlertResp != null)
@@ -126,7 +126,7 @@ namespace MelleVan
                         // that case it falls through, so the SOAP errors are still reported.
                         if (devAlertResp.Count.Equals(0))
                         {
-                            if (VersalinkInSubnet && VersaLinkErrors != null && VersaLinkErrors.Count == 0)
+                            if (doXeroxSoapAlertCollection && VersaLinkErrors != null && VersaLinkErrors.Count == 0)
                             {
                                 //Make notice it s ok and move on to the next device
                                 errorless.Add(device.macAddress);
@@ -134,7 +134,7 @@ namespace MelleVan
                                 // alertsToSend.
                                 return null;
                             }
-                            else if (VersalinkInSubnet)
+                            else if (doXeroxSoapAlertCollection)
                             {
                                 //Continue and add versalink errors to the output. Fallthrough
                             }
@@ -148,7 +148,7 @@ namespace MelleVan
 
                         }
                     }
-                    else if ((int)errCode > 2 && devAlertResp == null) //Error response recieved from ping or MAC gathering
+                    else if (errCode > AlertsRequestErrorCodes.OtherException && devAlertResp == null) //Error response recieved from ping or MAC gathering
                     {
                         var resultList = CreateErrorAlerts(device.macAddress, errCode, this.logger);
 
@@ -341,10 +341,10 @@ namespace MelleVan
         /// </summary>
         private Dictionary<int, string> ErrorAlertStrings = new Dictionary<int, string>()
         {
-            {3, "A nyomtató nem érhető el."},
-            {4, "A nyomtató nem érhető el."},
-            {5, "SNMP időtúllépés (1)"},
-            {6, "SNMP időtúllépés (2)"}
+            {(int)AlertsRequestErrorCodes.PingTimeout, "A nyomtató nem érhető el."},
+            {(int)AlertsRequestErrorCodes.MacMismatch, "A nyomtató nem érhető el."},
+            {(int)AlertsRequestErrorCodes.MacSnmpRequestTimeout, "SNMP időtúllépés (1)"},
+            {(int)AlertsRequestErrorCodes.AlertsTableTimeout, "SNMP időtúllépés (2)"}
         };
 
         private List<Alert> CreateErrorAlerts(string mac, AlertsRequestErrorCodes code, IEasyLogger logger)

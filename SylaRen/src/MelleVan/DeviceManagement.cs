@@ -53,11 +53,11 @@ namespace MelleVan
 
                     if (!locally)
                     {
-                        await res;
+                        var response = await res;
 
                         // "Device not found" from the server counts as success: the device is
                         // already gone there, which is the goal of the delete.
-                        if (res.Result.result == "OK" || res.Result.result == "Error! Device not found!")
+                        if (response.result == "OK" || response.result == "Error! Device not found!")
                         {
                             return "OK";
                         }
@@ -99,8 +99,8 @@ namespace MelleVan
                         // Bit 1 is treated as the Monitored flag here: status 5 becomes 4 when
                         // monitored and 4 becomes 5 when not.
                         devToToggle.status = deviceStatus.HasFlag(DeviceStatus.Monitored) ?
-                            devToToggle.status & ~1 :
-                            devToToggle.status |= 1;
+                            devToToggle.status & ~(long)DeviceStatus.Monitored :
+                            devToToggle.status |= (long)DeviceStatus.Monitored;
 
                         snmpT.SaveChanges();
                         Discovery.FireLocalDbSavedEvent("DeviceManagement", "DeviceToggled");
@@ -125,15 +125,14 @@ namespace MelleVan
         /// Reads serials for all devices concurrently, up to 200 SNMP requests at once, then saves
         /// only the devices that returned a serial.
         /// </summary>
-        public static async Task GetDevSerials(List<device> devices, CancellationToken cts)
+        public static async Task GetDevSerials(List<device> devices, CancellationToken cancellationToken)
         {
             List<device> devicesWithSerial = new List<device>();
             var getSerialsTaskBlock = new TransformBlock<device, device>(async device =>
             {
-                var r = GetDeviceSerial(device);
-                return r;
+                return GetDeviceSerial(device);
             },
-            new ExecutionDataflowBlockOptions() { MaxDegreeOfParallelism = 200, CancellationToken = cts });
+            new ExecutionDataflowBlockOptions() { MaxDegreeOfParallelism = 200, CancellationToken = cancellationToken });
 
             // Drains the block while it is fed; without a consumer the block's output buffer would
             // keep every result until completion.
@@ -148,7 +147,7 @@ namespace MelleVan
 
             foreach (var d in devices)
             {
-                if (cts.IsCancellationRequested)
+                if (cancellationToken.IsCancellationRequested)
                 {
                     logger.Trace("Discovery canceled");
                     // On cancellation it returns without completing the block, so nothing
@@ -210,8 +209,8 @@ namespace MelleVan
                 // An empty value still returns the device, but with serial left unchanged.
                 if (resultSnmp.FirstOrDefault().Data.ToString().Length > 0)
                 {
-                    string a = resultSnmp.FirstOrDefault().Data.ToString();
-                    if (a == "NoSuchInstance" || a == "NoSuchObject")
+                    string serialText = resultSnmp.FirstOrDefault().Data.ToString();
+                    if (serialText == "NoSuchInstance" || serialText == "NoSuchObject")
                     {
                         logger.Warn("Device reports NoSuchInstance. DevSerial thrown away. Device: " + item.macAddress + " oid: " + resultSnmp.FirstOrDefault().Id);
                         return null;
@@ -250,8 +249,8 @@ namespace MelleVan
 
                     foreach (var duplicates in duplicatesGrouped)
                     {
-                        var keepOne = duplicates.OrderByDescending(o => o.isPrinter).ThenByDescending(t => t.status).Take(duplicates.Count() - 1);
-                        context.devices.RemoveRange(keepOne);
+                        var duplicatesToRemove = duplicates.OrderByDescending(o => o.isPrinter).ThenByDescending(t => t.status).Take(duplicates.Count() - 1);
+                        context.devices.RemoveRange(duplicatesToRemove);
                     }
 
                     return context.SaveChanges();

@@ -20,11 +20,11 @@ namespace MelleVan
 {
     public class Discovery
     {
-        private BindingList<MelleVan.device> localDevsList;
-        private BindingList<MelleVan.deviceType> localDevTypeList;
-        private BindingList<MelleVan.oidGroup> localOidGroupsList;
-        private BindingList<MelleVan.oidDictionary> localOidDictionariesList;
-        private BindingList<MelleVan.oidType> localOidTypesList;
+        private BindingList<device> localDevsList;
+        private BindingList<deviceType> localDevTypeList;
+        private BindingList<oidGroup> localOidGroupsList;
+        private BindingList<oidDictionary> localOidDictionariesList;
+        private BindingList<oidType> localOidTypesList;
         private readonly List<BravilorAPI.Device> devToGetList = new List<BravilorAPI.Device>();
         private ILogService logService = Log4NetService.Instance;
         private snmpLocalEntities snmpe;
@@ -93,26 +93,26 @@ namespace MelleVan
                 return null;
             }
 
-            IList<Variable> v = null;
-            // v2 is tried first. v1 is tried only when v2 threw, because v stays null only in that
+            IList<Variable> variables = null;
+            // v2 is tried first. v1 is tried only when v2 threw, because variables stays null only in that
             // case.
             VersionCode v_curr = VersionCode.V2;
             cts.Token.ThrowIfCancellationRequested();
             try
             {
-                v = SnmpActions.Get(v_curr, ip, "1.3.6.1.2.1.1.1.0");
+                variables = SnmpActions.Get(v_curr, ip, "1.3.6.1.2.1.1.1.0");
             }
             catch (Exception ex)
             {
                 logger.Trace("TryIp of device: not an SNMP v2 device, or error at: " + ip + ". Exception: " + ex.Message);
             }
             cts.Token.ThrowIfCancellationRequested();
-            if (v == null)
+            if (variables == null)
             {
                 v_curr = VersionCode.V1;
                 try
                 {
-                    v = SnmpActions.Get(v_curr, ip, "1.3.6.1.2.1.1.1.0");
+                    variables = SnmpActions.Get(v_curr, ip, "1.3.6.1.2.1.1.1.0");
                 }
                 catch (Exception ex)
                 {
@@ -123,7 +123,7 @@ namespace MelleVan
 
             // SNMP agents are assumed to be on the standard port 161. The first variable holds the
             // sysDescr value, which later becomes the device name.
-            AgentFoundEventArgs result = new AgentFoundEventArgs(new IPEndPoint(IPAddress.Parse(ip),161), v.FirstOrDefault());
+            AgentFoundEventArgs result = new AgentFoundEventArgs(new IPEndPoint(IPAddress.Parse(ip),161), variables.FirstOrDefault());
             return new Tuple<AgentFoundEventArgs, VersionCode>(result,v_curr);
         }
         public async Task<string> AddSingleDeviceAsync(string ip)
@@ -281,12 +281,12 @@ namespace MelleVan
                         // dashes are removed before comparing, e.g. "00-1A-2B-3C-4D-5E" matches
                         // "001A2B3C4D5E".
                         device rowToAlterLicense = localDevsList.Where(w => w.macAddress.Replace("-", string.Empty).Equals(licenseDictElement.Key)).First();
-                        DeviceStatus tmpStatus = (DeviceStatus)(int)rowToAlterLicense.status;
+                        DeviceStatus tmpStatus = (DeviceStatus)rowToAlterLicense.status;
                         rowToAlterLicense.licenseText = licenseDictElement.Value.licenseTypesName;
                         // Bit 1 of status holds the licence state. Only that bit is set or cleared
                         // and the other bits are kept, e.g. status 5 with licence status 0 becomes
                         // 4, and status 4 with licence status 1 becomes 5.
-                        rowToAlterLicense.status = (licenseDictElement.Value.status == 1) ? ((int)tmpStatus | 1) : ((int)tmpStatus & ~1);
+                        rowToAlterLicense.status = (licenseDictElement.Value.status == 1) ? (int)(tmpStatus | DeviceStatus.Monitored) : (int)(tmpStatus & ~DeviceStatus.Monitored);
                     }
                 }
             }
@@ -322,7 +322,7 @@ namespace MelleVan
                 {
                     try
                     {
-                        await DiscoverWithBroadcastAsnyc(IPAddress.Parse(Properties.Squirrel.Default.broadcastAddress));
+                        await DiscoverWithBroadcastAsync(IPAddress.Parse(Properties.Squirrel.Default.broadcastAddress));
                     }
                     catch (System.OperationCanceledException)
                     {
@@ -346,7 +346,7 @@ namespace MelleVan
                     logger.Trace("Starting DiscoveryAsync - the IpRange way");
                     AgentV2List = new List<AgentFoundEventArgs>();
                     AgentV1List = new List<AgentFoundEventArgs>();
-                    string[] ipRangeArr = Properties.Squirrel.Default.ipRange.ToString().Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToArray();
+                    string[] ipRangeArr = Properties.Squirrel.Default.ipRange.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                     RangeFinder rf = new RangeFinder();
 
                     var TryIpAction = new Func<string, Task>( async (string ip) =>
@@ -366,7 +366,7 @@ namespace MelleVan
                     {
                         if (ip.Contains("-"))
                         {
-                            string[] tmp = ip.Split(new char[] { '-' }).ToArray<string>();
+                            string[] tmp = ip.Split(new char[] { '-' });
 
                             foreach (var ipFromList in rf.GetIPRange(IPAddress.Parse(tmp[0].Trim()), IPAddress.Parse(tmp[1].Trim())).ToList())
                             {
@@ -505,7 +505,7 @@ namespace MelleVan
             });
        }
 
-        private async Task DiscoverWithBroadcastAsnyc(IPAddress broadcastAddress)
+        private async Task DiscoverWithBroadcastAsync(IPAddress broadcastAddress)
         {
             cts.Token.ThrowIfCancellationRequested();
             Discoverer discoverer = new Discoverer();
@@ -554,7 +554,7 @@ namespace MelleVan
         private bool IsPrinter(IPEndPoint ipEndPoint, VersionCode v)
         {
 
-            var mb = new GetNextRequestMessage(
+            var request = new GetNextRequestMessage(
                 0,
                 v,
                 new OctetString(Properties.Squirrel.Default.community),
@@ -568,7 +568,7 @@ namespace MelleVan
                 try
                 {
                     ++i;
-                    reply = mb.GetResponse(Properties.Squirrel.Default.SnmpTimeout*1000, ipEndPoint);
+                    reply = request.GetResponse(Properties.Squirrel.Default.SnmpTimeout*1000, ipEndPoint);
                     // A GETNEXT reply that is still under 1.3.6.1.2.1.43 proves the printer MIB
                     // exists. The length check rejects an answer equal to the bare prefix, which
                     // is 14 characters.
@@ -658,7 +658,7 @@ namespace MelleVan
                 return "MAC ERROR";
             }
             logger.Trace("End of getting MAC address: " + mac);
-            long macError = 2;
+            long macError = (long)DeviceStatus.MacError;
             // This collects records whose IP now belongs to a different MAC, records whose MAC now
             // answers at a different IP, and records still flagged with bit 2 (MAC error). The
             // result is a list rather than a deferred query, because the loop below changes
@@ -681,7 +681,7 @@ namespace MelleVan
                     if ((dev.status & macError) == macError)
                     {
                         // Clearing bit 2 keeps the other status bits, e.g. 7 becomes 5.
-                        dev.status = (int)dev.status & ~2;                      
+                        dev.status = (int)dev.status & ~(int)DeviceStatus.MacError;                      
                     }
                 }
 
@@ -807,7 +807,7 @@ namespace MelleVan
                 // New printers start with bit 1 set, and SNMP v2 printers also get bit 4, so a v2
                 // printer stores 5 and a v1 printer stores 1. ProcessGetDevResponse later sets or
                 // clears only bit 1 from the licence answer.
-                newdevice.status = (v == VersionCode.V2) ? 5 : 1;
+                newdevice.status = (long)((v == VersionCode.V2) ? DeviceStatus.Monitored | DeviceStatus.SnmpV2Device : DeviceStatus.Monitored);
                 localDevsList.Add(newdevice);
 
                 BravilorAPI.Device serverAddDevice = new BravilorAPI.Device();

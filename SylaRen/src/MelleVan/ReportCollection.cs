@@ -188,13 +188,13 @@ namespace MelleVan
                 }
                 string reportValue;
                 // Octet strings are decoded as UTF-8; any other type uses its own ToString.
-                if (((Variable)reportItem).Data.GetType().Equals(typeof(OctetString)))
+                if (reportItem.Data.GetType().Equals(typeof(OctetString)))
                 {
-                    reportValue = ((OctetString)((Variable)reportItem).Data).ToString(System.Text.Encoding.UTF8);
+                    reportValue = ((OctetString)reportItem.Data).ToString(System.Text.Encoding.UTF8);
                 }
                 else
                 {
-                    reportValue = ((Variable)reportItem).Data.ToString();
+                    reportValue = reportItem.Data.ToString();
                 }
                 // Values longer than 50 characters are cut to 50, matching the stored value
                 // length.
@@ -209,8 +209,7 @@ namespace MelleVan
                 {
                     // The entry found above, so a transformed placeholder OID finds its dictionary
                     // entry too.
-                    var itemOidType = singleReport.oidDictionary;
-                    if (itemOidType.oidType.name == "counter")
+                    if (singleReport.oidDictionary.oidType.name == "counter")
                     {
                         int sum = 0;
                         singleReport.value = WalkAndSumOid(devicesItem.ipAddress, DeviceStatusHelper.GetSnmpVersionOfDevice(devicesItem), reportItem, out sum) ? sum.ToString() : reportValue;
@@ -360,18 +359,18 @@ namespace MelleVan
             {
                 // The id check stops an entry matching itself; duplicate ids are never treated as
                 // duplicates.
-                var wantedItem = oidDictList.FindIndex(o => (o.name == oidDictList[x].name || o.oid == oidDictList[x].oid) && o.id != oidDictList[x].id);
-                if (wantedItem >= 0)
+                var duplicateIndex = oidDictList.FindIndex(o => (o.name == oidDictList[x].name || o.oid == oidDictList[x].oid) && o.id != oidDictList[x].id);
+                if (duplicateIndex >= 0)
                 {
-                    if (oidDictList[x].oidGroup.priority > oidDictList[wantedItem].oidGroup.priority)
+                    if (oidDictList[x].oidGroup.priority > oidDictList[duplicateIndex].oidGroup.priority)
                     {
-                        oidDictList.RemoveAt(wantedItem);
+                        oidDictList.RemoveAt(duplicateIndex);
                     }
-                    else if (oidDictList[x].oidGroup.priority == oidDictList[wantedItem].oidGroup.priority)
+                    else if (oidDictList[x].oidGroup.priority == oidDictList[duplicateIndex].oidGroup.priority)
                     {
-                        if (oidDictList[x].oidGroup.id < oidDictList[wantedItem].oidGroup.id)
+                        if (oidDictList[x].oidGroup.id < oidDictList[duplicateIndex].oidGroup.id)
                         {
-                            oidDictList.RemoveAt(wantedItem);
+                            oidDictList.RemoveAt(duplicateIndex);
                         }
                         else
                         {
@@ -413,13 +412,13 @@ namespace MelleVan
                 {
                     try
                     {
-                        var snmpResult = SnmpActions.Get(version, ip, ((Variable)oidItem).Id.ToString());
+                        var snmpResult = SnmpActions.Get(version, ip, oidItem.Id.ToString());
                         // FirstOrDefault may add null here if the single GET returns no variables.
                         collectedInfo.Add(snmpResult.FirstOrDefault());
                     }
                     catch (Exception ex2)
                     {
-                        Logger.Trace("Exception while getting oid: " + ((Variable)oidItem).Id.ToString() + " from ip: " + ip + " Snmp version: " + version.ToString() + " exception: " + ex2.Message);
+                        Logger.Trace("Exception while getting oid: " + oidItem.Id.ToString() + " from ip: " + ip + " Snmp version: " + version.ToString() + " exception: " + ex2.Message);
                         if (ex2.Message == "error in response")
                         {
                             // Adds the request variable itself, whose data is the request's own

@@ -124,11 +124,11 @@ namespace MelleVan
                 Logger.Info("Tried " + TriedDevices + " - Got reports from " + SuccessDevices + " devices");
                 proc.Dispose();
 
-                long enabledDeviceState = 1;
+                long enabledDeviceState = (long)DeviceStatus.Monitored;
                 // The wait is the earliest queryTime among devices whose status has bit 1 set.
                 // With none, it falls back to 15 × whatsUpFrequency seconds, e.g. a frequency of 4
                 // gives 60 seconds.
-                TimeSpanToWait = (LocalScheduleList.Where(w => w.queryTime.HasValue && (w.device.status & enabledDeviceState) == enabledDeviceState).Min(m => (DateTime?)m.queryTime)
+                TimeSpanToWait = (LocalScheduleList.Where(w => w.queryTime.HasValue && (w.device.status & enabledDeviceState) == enabledDeviceState).Min(m => m.queryTime)
                     ?? DateTime.Now.AddSeconds(15 * Squirrel.Default.whatsUpFrequency)) - DateTime.Now;
             }
             catch (OperationCanceledException e)
@@ -172,24 +172,22 @@ namespace MelleVan
             // faults the block and the other devices still run.
             var QueryDevicesForReportBlock = new TransformBlock<
                 (device device, List<oidDictionary> RequiredOidDictionaries, List<oidType> RequiredOidTypes, CancellationToken cancellationToken),
-                (List<oidType> RequiredOidTypes, device device, List<report> reports)>(async tupi =>
+                (List<oidType> RequiredOidTypes, device device, List<report> reports)>(async request =>
                 {
                     try
                     {
-                        var b = await ReportCollectionInstance.QueryDeviceParseResultIntoLocalDbFormat(tupi.device, tupi.RequiredOidDictionaries,
-                            tupi.RequiredOidTypes, tupi.cancellationToken);
-
-                        return b;
+                        return await ReportCollectionInstance.QueryDeviceParseResultIntoLocalDbFormat(request.device, request.RequiredOidDictionaries,
+                            request.RequiredOidTypes, request.cancellationToken);
                     }
                     catch (OperationCanceledException)
                     {
                         Logger.Info("QueryDevicesForReportBlock was canceled");
-                        return (tupi.RequiredOidTypes, tupi.device, null);
+                        return (request.RequiredOidTypes, request.device, null);
                     }
                     catch (Exception e)
                     {
                         Logger.Error("Exception in QueryDevicesForReportBlock " + e.Message + " stack: " + e.ToString());
-                        return (tupi.RequiredOidTypes, tupi.device, null);
+                        return (request.RequiredOidTypes, request.device, null);
                     }
                 },
             new ExecutionDataflowBlockOptions
@@ -232,7 +230,7 @@ namespace MelleVan
                 ct.ThrowIfCancellationRequested();
 
                 DeviceStatus deviceStatus = (DeviceStatus)devicesItem.status;
-                if ((deviceStatus).HasFlag(DeviceStatus.Monitored))
+                if (deviceStatus.HasFlag(DeviceStatus.Monitored))
                 {
                     // Monitored devices with no address are skipped and not counted as tried.
                     if (devicesItem.ipAddress == "")

@@ -167,8 +167,8 @@ namespace MelleVan
                                 3000 * Squirrel.Default.SnmpTimeout,
                                 1,
                                 WalkMode.WithinSubtree,
-                                (IPrivacyProvider) null, 
-                                (ISnmpMessage) null
+                                null,
+                                null
                             );
                             break;
                         default:

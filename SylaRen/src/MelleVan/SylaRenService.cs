@@ -85,7 +85,7 @@ namespace MelleVan
         }
 
         /// <summary>
-        /// J10: user.config restored from its database backup when it cannot be read, duplicate devices
+        /// user.config restored from its database backup when it cannot be read, duplicate devices
         /// removed, the device types' SNMP version written into the device status, then the good
         /// user.config saved as the new backup.
         /// </summary>

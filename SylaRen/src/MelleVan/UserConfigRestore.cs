@@ -18,7 +18,7 @@ namespace MelleVan
             try
             {
                 //If user.config does not exist, this will throw
-                XDocument xdoc = XDocument.Load(userConfigPath);
+                XDocument.Load(userConfigPath);
             }
             catch (Exception ex)
             {

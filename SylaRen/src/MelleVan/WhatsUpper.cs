@@ -15,8 +15,6 @@ using Lextm.SharpSnmpLib;
 using System.IO;
 using System.Collections.Generic;
 
-using zipMemoryEntry = System.ValueTuple<string, System.IO.MemoryStream>;
-using test = System.String;
 using System.Data.Entity.Infrastructure;
 using System.Diagnostics;
 using log4net.Repository.Hierarchy;
@@ -124,7 +122,7 @@ namespace MelleVan
                 }
                 catch(Exception ex)
                 {
-                  var response= await BravilorAPIShared.sayNegativeAsync(resp.taskId);
+                  await BravilorAPIShared.sayNegativeAsync(resp.taskId);
                     logger.Warn("Exception in WhatsUpper syncDict:"+ex?.ToString());
                 }
                 program.RestartScheduler(this);
@@ -185,7 +183,7 @@ namespace MelleVan
                         name = m.deviceType.name,
                         requestDictionary = false,
                         dateInsert = m.dateInsert,
-                        status = (m.status & 1) == 1 ? true : false
+                        status = (m.status & (long)DeviceStatus.Monitored) == (long)DeviceStatus.Monitored ? true : false
                     }).ToList();
                     // The body is sent as an ExpandoObject, so the JSON field names are exactly
                     // password, devices and taskId.
@@ -193,7 +191,6 @@ namespace MelleVan
                     localDevices.password = authO;
                     localDevices.devices = temp;
                     localDevices.taskId = resp.taskId;
-                    var apiUrl = Squirrel.Default.wsdl_url;
                     BravilorAPI.SyncDevicesResponse result = await BravilorAPIShared.PostBRAVILORGetJson<BravilorAPI.SyncDevicesResponse>("syncDevices", localDevices).ConfigureAwait(false);
                     // The answer is accepted only if it lists as many MAC addresses as were sent.
                     // For example, 12 printers sent and 11 MACs returned makes the whole task
@@ -209,9 +206,9 @@ namespace MelleVan
                             {
                                 var prevstatus = nd.status;
                                 if(result.activeDevices.Contains(nd.macAddress.Replace("-",string.Empty)))
-                                    nd.status = prevstatus | 1;
+                                    nd.status = prevstatus | (long)DeviceStatus.Monitored;
                                 else
-                                    nd.status = prevstatus & ~(1);
+                                    nd.status = prevstatus & ~(long)DeviceStatus.Monitored;
                             }
                         }
                         if(result.deviceLicenses != null)
@@ -442,9 +439,8 @@ namespace MelleVan
                     //The input is a list of logs, the output from this object is what the webrequest should get. 
                     //The finished list will be pushed into the webrequestblock.
                     token.WebrequestTaskBlock = new TransformBlock<List<BravilorAPI.Log>, BravilorAPI.LogResponse>(
-                        async logLIst => await GetLogResponse(logLIst),
+                        async logList => await GetLogResponse(logList),
                         new ExecutionDataflowBlockOptions { MaxDegreeOfParallelism = Squirrel.Default.MaximumNumberOfParallelWhatsupResponses, CancellationToken = cts.Token });
-                    var responses = new List<string>();
                     token.BadApple = false;
                     token.goodToGo = true;
                     token.IntegerkeyedFilenameList = new Dictionary<int, string>();
@@ -465,17 +461,17 @@ namespace MelleVan
                             postBodySizeLimit = 800000; //this is the new value - makes it possible to override by hand in config. Cannot be too high.
                         }
                         //We process the log directory of the service
-                        var kld = ProcessLogDirectory(logdirpath, ref IntegerkeyedFilenameListIdentity, ref token.IntegerkeyedFilenameList, LogType.logsDir);
+                        var logBatch = ProcessLogDirectory(logdirpath, ref IntegerkeyedFilenameListIdentity, ref token.IntegerkeyedFilenameList, LogType.logsDir);
                         //We add the rest of the directories
                         var servicelogDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Rendes\serviceLogs";
                         var uiLogDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Rendes\UIlogs";
-                        kld.AddRange(ProcessLogDirectory(servicelogDir, ref IntegerkeyedFilenameListIdentity, ref token.IntegerkeyedFilenameList, LogType.serviceLogsDir));
-                        kld.AddRange(ProcessLogDirectory(uiLogDir, ref IntegerkeyedFilenameListIdentity, ref token.IntegerkeyedFilenameList, LogType.UIlogsDir));
+                        logBatch.AddRange(ProcessLogDirectory(servicelogDir, ref IntegerkeyedFilenameListIdentity, ref token.IntegerkeyedFilenameList, LogType.serviceLogsDir));
+                        logBatch.AddRange(ProcessLogDirectory(uiLogDir, ref IntegerkeyedFilenameListIdentity, ref token.IntegerkeyedFilenameList, LogType.UIlogsDir));
 
                         //That is the log files in one send
-                        if (kld.Count > 0)
+                        if (logBatch.Count > 0)
                         {
-                            await token.WebrequestTaskBlock.SendAsync(kld);
+                            await token.WebrequestTaskBlock.SendAsync(logBatch);
                         }
                         else
                         { //if there are no new logs we will break the while loop
@@ -519,7 +515,7 @@ namespace MelleVan
                     datac.password = authO;
                     datac.taskId = resp.taskId;
                     datac.logs = new BravilorAPI.Log[] { new BravilorAPI.Log { id = 1, logDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), logType = 0, macAddress = "", priority = 1, message = ex.ToString() } };
-                    BravilorAPI.LogResponse result = await BravilorAPIShared.PostBRAVILORGetJson<BravilorAPI.LogResponse>("log", datac).ConfigureAwait(false);
+                    await BravilorAPIShared.PostBRAVILORGetJson<BravilorAPI.LogResponse>("log", datac).ConfigureAwait(false);
                     var respp = await BravilorAPIShared.sayNegativeAsync(resp.taskId);
                     logger.Info("Exception in WhatsUpper 'Log':" + ex.Message + "sayNegative resp: " + respp.result);
 
@@ -570,8 +566,8 @@ namespace MelleVan
                     // The lookup uses only the dictionaries already loaded into Local, keeping
                     // those whose group belongs to the device type. Nothing is read from the DB
                     // here.
-                    var oidGroups = snmpw.oidDictionaries.Local.Where(r => dt.oidGroups.Any(g => g.id == r.oidGroupsId)).ToList();
-                    if (oidGroups.Count < 1)
+                    var deviceOidDictionaries = snmpw.oidDictionaries.Local.Where(r => dt.oidGroups.Any(g => g.id == r.oidGroupsId)).ToList();
+                    if (deviceOidDictionaries.Count < 1)
                     {
                         var response = await BravilorAPIShared.sayNegativeAsync(resp.taskId);
                         logger.Warn("DeviceReport task: No oids for device. Strange. Mac was: "+ resp.soapResponseDeviceReport.macAddress + "sayNegative resp: " + response.result);
@@ -580,25 +576,25 @@ namespace MelleVan
                     }
                     // The device is queried live. The results are sent straight to the server and
                     // never stored in the local reports table.
-                    var responseReportList = await  new ReportCollection(this.logger).QueryDeviceParseResultIntoLocalDbFormat(device, oidGroups, null, cts.Token);
-                    if (responseReportList.Item3 == null) { 
+                    var queryResult = await  new ReportCollection(this.logger).QueryDeviceParseResultIntoLocalDbFormat(device, deviceOidDictionaries, null, cts.Token);
+                    if (queryResult.reports == null) { 
                         throw new Exception("Device report response was null");
                     }
                     List<BravilorAPI.Report> bravilorReports = new List<BravilorAPI.Report>();
                     var refreshedTime = DateTime.Now;
                     // Report ids are just the positions 0..n-1 in this batch, and all entries
                     // share one query timestamp.
-                    for (int i = 0; i < responseReportList.Item3.Count; i += 1)
+                    for (int i = 0; i < queryResult.reports.Count; i += 1)
                     {
-                        bravilorReports.Add(new BravilorAPI.Report { id = i, macAddress = device.macAddress, oidDictionaryId = (int)responseReportList.Item3[i].oidDictionary.id, value = responseReportList.Item3[i].value, queryTime = refreshedTime.ToString("yyyy-MM-dd HH:mm:ss") });
+                        bravilorReports.Add(new BravilorAPI.Report { id = i, macAddress = device.macAddress, oidDictionaryId = (int)queryResult.reports[i].oidDictionary.id, value = queryResult.reports[i].value, queryTime = refreshedTime.ToString("yyyy-MM-dd HH:mm:ss") });
                     }
                     //We do not add the reports to the localDb
-                    var resultReportTask = await this.SendReportListToServerAsync(bravilorReports);
+                    var reportResponse = await this.SendReportListToServerAsync(bravilorReports);
                     //If there were no savedIds, the report failed.
-                    logger.Debug("ReportResponse was: "+resultReportTask.result + ((resultReportTask.savedIds != null) ? " saved: " + resultReportTask.savedIds.Count : ""));
+                    logger.Debug("ReportResponse was: "+reportResponse.result + ((reportResponse.savedIds != null) ? " saved: " + reportResponse.savedIds.Count : ""));
                     // Missing or empty savedIds count as failure, regardless of the result text.
-                    if (resultReportTask.savedIds == null || resultReportTask.savedIds.Count<1){
-                        logger.Warn("Report: some problem with server answer. result: "+resultReportTask.result+" error: "+resultReportTask.error+" badresult: "+resultReportTask.badresult);
+                    if (reportResponse.savedIds == null || reportResponse.savedIds.Count<1){
+                        logger.Warn("Report: some problem with server answer. result: "+reportResponse.result+" error: "+reportResponse.error+" badresult: "+reportResponse.badresult);
                         var response = await BravilorAPIShared.sayNegativeAsync(resp.taskId);
                         logger.Info("Problem in one of WhatsUpper report HTTP response. sayNegative resp: " + response.result);
                     }
@@ -619,10 +615,10 @@ namespace MelleVan
             {
                 // The reload happens first, so the dump includes the latest scheduled query times.
                 LoadLocalDBElements(); //Just to make sure the last schedule query is shown in the dumps
-                dynamic test2 = new ExpandoObject();
-                test2.password = authO;
-                test2.macAddress = "";
-                test2.taskId = resp.taskId;
+                dynamic dumpRequest = new ExpandoObject();
+                dumpRequest.password = authO;
+                dumpRequest.macAddress = "";
+                dumpRequest.taskId = resp.taskId;
                 // A MAC asks for a live SNMP walk of one device from OID 1.3. No MAC asks for a
                 // JSON dump of the local device types, groups and dictionaries.
                 if (resp.soapResponseDump.macAddress != null && resp.soapResponseDump.macAddress != "")
@@ -640,21 +636,21 @@ namespace MelleVan
                                 //null if glitch - points to timeout
                                 if (dumpResult == null)
                                 {
-                                    test2.dump = "Timeout with device " + device.macAddress + " in SNMP dump";
+                                    dumpRequest.dump = "Timeout with device " + device.macAddress + " in SNMP dump";
                                     logger.Warn("Timeout with device " + device.macAddress + " in SNMP dump");
                                 }
                                 else
                                 {
                                     //return type is the ObjectIdentifier and string of Variable, data is of type ISnmpData, which in our case is OctetString.
-                                    test2.dump = JsonConvert.SerializeObject(dumpResult.Select(d => new { id = d.Id, value = d.Data.ToString() }));
+                                    dumpRequest.dump = JsonConvert.SerializeObject(dumpResult.Select(d => new { id = d.Id, value = d.Data.ToString() }));
                                 }
                             }
                             else
                             {
-                                test2.dump = "Device cannot be reached via ping!";
+                                dumpRequest.dump = "Device cannot be reached via ping!";
                                 logger.Warn("Device cannot be reached via ping!");
                             }
-                            test2.macAddress = device.macAddress;
+                            dumpRequest.macAddress = device.macAddress;
                         }
                         catch (Exception ex)
                         {
@@ -678,7 +674,7 @@ namespace MelleVan
                 {
                     // The three JSON fragments are joined into one object by hand. Each fragment
                     // comes from SerializeObject, so only the keys written here are fixed text.
-                    test2.dump = "{\"deviceTypes + oidGrouping + devices + schedules\": "
+                    dumpRequest.dump = "{\"deviceTypes + oidGrouping + devices + schedules\": "
                         + JsonConvert.SerializeObject(localDevTypeList.Select(s => new { name = s.name, snmpVersion = s.snmpVersion.ToString(), devices = s.devices.Select(sw => new { macAddress = sw.macAddress, ipAddress = sw.ipAddress, serial = sw.serial, status = sw.status, isPrinter = sw.isPrinter, schedules = sw.schedules.Select(sche => new { oidTypesId = sche.oidTypesId, queryTime = sche.queryTime }) }), oidGroups = s.oidGroups.Select(se => new { id = se.id, name = se.name }) }).ToList())
                         + ",\"oidGroups + dictionaries\": "
                         + JsonConvert.SerializeObject(localOidGroupsList.Select(s => new { name = s.name, oidGroupsId = s.id, dictionaries = s.oidDictionaries.Select(se => new { id = se.id, name = se.name, oid = se.oid }) }).ToList())
@@ -686,10 +682,9 @@ namespace MelleVan
                         + JsonConvert.SerializeObject(snmpw.oidDictionaries.Select(s => new { id = s.id, oidGroupsId = s.oidGroupsId, name = s.name, oid = s.oid, oidTypesId = s.oidTypesId, lastSync = s.lastSync }).ToList())
                         + "}";
                 }
-                var apiUrl = Squirrel.Default.wsdl_url;
                 // The upload needs no try: PostBRAVILORGetJson catches its own exceptions and a
                 // failed or empty answer comes back with badresult set, never as null.
-                var result = await BravilorAPIShared.PostBRAVILORGetJson<BravilorAPIShared.GeneralResponse>("fullDump", test2).ConfigureAwait(false);
+                var result = await BravilorAPIShared.PostBRAVILORGetJson<BravilorAPIShared.GeneralResponse>("fullDump", dumpRequest).ConfigureAwait(false);
 
                 if (result.result == "OK")
                 {
@@ -716,12 +711,12 @@ namespace MelleVan
                     logger.Debug("ControllerDataResponse was: " + result.result);
                     if (result.result == "OK")
                     {
-                        var res = await BravilorAPIShared.sayRogerAsync(resp.taskId);
+                        await BravilorAPIShared.sayRogerAsync(resp.taskId);
                         logger.Info("WhatsUp asked for controllerData. SUCCESS");
                     }
                     else
                     {
-                        var response = await BravilorAPIShared.sayNegativeAsync(resp.taskId);
+                        await BravilorAPIShared.sayNegativeAsync(resp.taskId);
                         logger.Info("WhatsUp asked for controllerData. Server replied with error: " + result.result);
                     }
                     result = null;
