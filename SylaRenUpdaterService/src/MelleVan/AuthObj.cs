@@ -17,20 +17,20 @@ namespace MelleVan
     public class AuthObj
     {
         private ILogService logService;
-        private IEasyLogger loggeR;
+        private IEasyLogger logger;
         private Squirrel Settings;
         string procid, pwd;
         public AuthObj()
         {
             Settings = Squirrel.Default;
             logService = Log4NetService.Instance;
-            loggeR = logService.GetLogger("BravilorAPIShared.AuthObj");
+            logger = logService.GetLogger("BravilorAPIShared.AuthObj");
                 // The identifier is null when id generation throws before a result is set; the
                 // startup debug line is then skipped.
                 this.identifier = GetStartID();
                 if (this.identifier != null) 
                 {
-                    loggeR.Debug("StartID updated: " + procid + " place:" + Settings.place + " ip:" + Settings.controllerIp + " mac:" + Settings.controllerMac);
+                    logger.Debug("StartID updated: " + procid + " place:" + Settings.place + " ip:" + Settings.controllerIp + " mac:" + Settings.controllerMac);
                 }
         }
 
@@ -62,7 +62,7 @@ namespace MelleVan
                         Settings.StartId = CalculateMD5Hash(usenetwork.Description);
                     else
                         Settings.StartId = Guid.NewGuid().ToString() + "-p";
-                    loggeR.Info("Generating new StardId - " + Settings.StartId);
+                    logger.Info("Generating new StardId - " + Settings.StartId);
                 }
                 if (Settings.StartId.Length == 32)
                 {
@@ -118,8 +118,8 @@ namespace MelleVan
             }
             catch (Exception ex)
             {
-                loggeR.Warn("There was an error getting StartID: " + ex?.ToString());
-                return result != null ? result : null;
+                logger.Warn("There was an error getting StartID: " + ex?.ToString());
+                return result;
             }
         }
 

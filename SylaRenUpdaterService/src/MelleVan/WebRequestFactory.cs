@@ -155,7 +155,7 @@ namespace MelleVan
                             // When no matching scheme entry exists, selproxy is null and Replace
                             // throws; the catch then logs and returns null.
                             selproxy = proxies.Where(w => w.StartsWith("https")).FirstOrDefault();
-                            selproxy = selproxy.Replace("https=", ""); ;
+                            selproxy = selproxy.Replace("https=", "");
                         }
                         else
                         {
@@ -191,7 +191,7 @@ namespace MelleVan
                             try
                             {
                                 Client = new HttpClient(SystemProxyStrategies[i]()) { Timeout = TimeSpan.FromMinutes(4) };
-                                var responsep = (await Client.GetAsync(Settings.wsdl_url).ConfigureAwait(false)).EnsureSuccessStatusCode();
+                                (await Client.GetAsync(Settings.wsdl_url).ConfigureAwait(false)).EnsureSuccessStatusCode();
                                 return "OK";
 
                             }
@@ -247,7 +247,7 @@ namespace MelleVan
                         // The four-minute timeout covers both this check and every later request
                         // on Client.
                         Client = new HttpClient(ClientHandler) { Timeout = TimeSpan.FromMinutes(4) };
-                        var response = (await Client.GetAsync(Settings.wsdl_url).ConfigureAwait(false)).EnsureSuccessStatusCode();
+                        (await Client.GetAsync(Settings.wsdl_url).ConfigureAwait(false)).EnsureSuccessStatusCode();
                         return "OK";
                         }
                 }

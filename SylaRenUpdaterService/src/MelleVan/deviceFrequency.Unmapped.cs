@@ -1,10 +1,10 @@
 namespace MelleVan
 {
+    /// <summary>
+    /// A frequency set for one device and OID type.
+    /// </summary>
     public partial class deviceFrequency
     {
-        /// <summary>
-        /// A frequency set for one device and OID type.
-        /// </summary>
         public long id { get; set; }
         public long deviceId { get; set; }
     }

@@ -3,6 +3,10 @@ namespace MelleVan
     using System;
     using System.Collections.Generic;
     
+    /// <summary>
+    /// Entity mapped by the database-first context; oidGroupsId and oidTypesId are the keys
+    /// behind the oidGroup and oidType navigations.
+    /// </summary>
     public partial class oidDictionary
     {
         /// <summary>
@@ -14,10 +18,6 @@ namespace MelleVan
             this.reports = new HashSet<report>();
         }
     
-        /// <summary>
-        /// Entity mapped by the database-first context; oidGroupsId and oidTypesId are the keys
-        /// behind the oidGroup and oidType navigations.
-        /// </summary>
         public long id { get; set; }
         public long oidGroupsId { get; set; }
         public string name { get; set; }

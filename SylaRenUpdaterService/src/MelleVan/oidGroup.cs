@@ -3,6 +3,9 @@ namespace MelleVan
     using System;
     using System.Collections.Generic;
     
+    /// <summary>
+    /// Links OID dictionary entries with device types.
+    /// </summary>
     public partial class oidGroup
     {
         /// <summary>
@@ -16,9 +19,6 @@ namespace MelleVan
     
         public long id { get; set; }
         public string name { get; set; }
-        /// <summary>
-        /// Links OID dictionary entries with device types.
-        /// </summary>
         public long priority { get; set; }
         public System.DateTime lastSync { get; set; }
     

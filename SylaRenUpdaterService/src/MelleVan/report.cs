@@ -2,11 +2,11 @@ namespace MelleVan
 {
     using System;
     
+    /// <summary>
+    /// One reading of an OID from a device, holding its value and when it was queried.
+    /// </summary>
     public partial class report
     {
-        /// <summary>
-        /// One reading of an OID from a device, holding its value and when it was queried.
-        /// </summary>
         public long id { get; set; }
         public long devicesId { get; set; }
         public long oidDictionaryId { get; set; }

@@ -31,7 +31,7 @@ namespace SylaRenUpdaterService
                 service.Start();
                 service.WaitForStatus(ServiceControllerStatus.Running, timeout);
                 logger.Warn(serviceName + " started");
-                return "OK"; ;
+                return "OK";
             }
             catch (Exception ex)
             {

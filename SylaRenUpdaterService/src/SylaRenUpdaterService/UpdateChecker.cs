@@ -18,7 +18,7 @@ namespace SylaRenUpdaterService
             CheckVersion ClientVersionChecker = new CheckVersion();
            
             string dotnetVersion = BravilorAPIShared.GetDotNetFrameworkVersion();
-            logger.Trace("Checking on server: " + Squirrel.Default.wsdl_url.ToString());
+            logger.Trace("Checking on server: " + Squirrel.Default.wsdl_url);
             BravilorAPIShared.UpdateClientResponse resp = await MelleVan.BravilorAPIShared.UpdateClientAsync(ClientVersionChecker.SylaRenVersion, dotnetVersion);
 
             var installerPath = System.Environment.GetFolderPath( Environment.SpecialFolder.CommonApplicationData)+"\\Belbenor\\SylaRenSetup.msi";
